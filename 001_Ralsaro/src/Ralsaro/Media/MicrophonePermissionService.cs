@@ -1,0 +1,6 @@
+namespace Ralsaro.Services;
+
+public interface ISpeakerOutputWarningService
+{
+    bool IsWarningSuppressed { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Ralsaro.Services;
+
+public interface IProcessPowerService
+{
+    bool DisableExecutionThrottling();
+}

@@ -1,0 +1,7 @@
+namespace Ralsaro.Services;
+
+public interface ISoundboardHotkeyService
+{
+    void Start();
+    void Stop();
+}

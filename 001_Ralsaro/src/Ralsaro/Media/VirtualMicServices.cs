@@ -1,0 +1,8 @@
+namespace Ralsaro.Services;
+
+public enum VirtualMicOpenStatus
+{
+    Opened,
+    SectionUnavailable,
+    FormatMismatch
+}

@@ -1,0 +1,6 @@
+namespace Ralsaro.Services;
+
+public interface IWindowBehaviorService
+{
+    bool CloseToTray { get; set; }
+}

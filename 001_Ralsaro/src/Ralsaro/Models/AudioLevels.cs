@@ -1,0 +1,6 @@
+namespace Ralsaro.Models;
+
+public sealed record AudioLevels(
+    double InputLevel,
+    double OutputLevel,
+    double? SourcePitchHz = null);

@@ -1,0 +1,5 @@
+namespace Ralsaro.Models;
+
+public sealed record DefaultMicrophoneResolution(
+    DefaultMicrophoneStatus Status,
+    MicrophoneDevice? Device);

@@ -1,0 +1,3 @@
+namespace Ralsaro.Models;
+
+public sealed record MicrophoneDevice(string Id, string DisplayName);

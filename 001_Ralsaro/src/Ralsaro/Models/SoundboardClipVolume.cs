@@ -1,0 +1,3 @@
+namespace Ralsaro.Models;
+
+public sealed record SoundboardClipVolume(string ClipId, double Percent);

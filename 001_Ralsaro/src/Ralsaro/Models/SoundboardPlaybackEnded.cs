@@ -1,0 +1,3 @@
+namespace Ralsaro.Models;
+
+public sealed record SoundboardPlaybackEnded(string ClipId);

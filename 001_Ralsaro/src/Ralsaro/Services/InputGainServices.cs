@@ -1,0 +1,9 @@
+namespace Ralsaro.Services;
+
+using System;
+
+public interface IInputGainService
+{
+    double Gain { get; set; }
+    event EventHandler<double> GainChanged;
+}

@@ -1,0 +1,19 @@
+using Microsoft.UI.Win32Interop;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using MvvmCross;
+using MvxAdapter;
+using WinRT.Interop;
+using XWinUI.Services;
+
+namespace XWinUI.Platform;
+
+public static class WindowContext
+{
+    /// <summary>
+    /// The HWND of the app's main window, read through the current application's `IApplication.M_Window`.
+    /// </summary>
+    public static IntPtr HWND => WindowNative.GetWindowHandle(((IApplication)(object)Application.Current!).M_Window!);
+
+    public static AppWindow AppWindow => AppWindow.GetFromWindowId(Win32Interop.GetWindowIdFromWindow(HWND));
+}

@@ -1,0 +1,6 @@
+namespace MvxAdapter.Common;
+
+public interface IAppCloseBehavior
+{
+    bool AppCloseRequested();
+}

@@ -1,0 +1,7 @@
+namespace XWinUI.Controls;
+
+public enum ButtonAnimationMode
+{
+    ScaleEffect,
+    OpacityEffect,
+}

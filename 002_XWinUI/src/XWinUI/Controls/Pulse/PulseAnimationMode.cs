@@ -1,0 +1,8 @@
+namespace XWinUI.Controls;
+
+public enum PulseAnimationMode
+{
+    Pulse,
+    Glow,
+    Breathe,
+}

@@ -1,0 +1,7 @@
+namespace XWinUI.Controls;
+
+public enum PulseDriveMode
+{
+    SelfAnimated,
+    LevelDriven,
+}

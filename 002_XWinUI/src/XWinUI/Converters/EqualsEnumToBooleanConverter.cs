@@ -1,0 +1,36 @@
+using System;
+
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
+
+namespace Converters;
+
+public class EqualsEnumToBooleanConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+    {
+        if (value == null || parameter == null) return false;
+        Type type = value.GetType();
+        if (!type.IsEnum) return false;
+        object obj;
+        if (parameter is string str)
+        {
+            object obj2 = Enum.Parse(type, str);
+            return value.Equals(obj2);
+        }
+
+        obj = Enum.ToObject(type, parameter);
+        return value.Equals(obj);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+    {
+        if ((value is bool b ? b : false) && parameter != null)
+        {
+            if (parameter is string name) return Enum.Parse(targetType, name);
+            return Enum.ToObject(targetType, parameter);
+        }
+
+        return DependencyProperty.UnsetValue;
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
+
+namespace Converters;
+
+public class InverseBooleanConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+    {
+        return !(value is bool b ? b : false);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter,
+                             string language)
+    {
+        return !(value is bool b ? b : false);
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Data;
+
+namespace Converters;
+
+public class InverseBooleanToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+    {
+        if ((value is not bool b ? (value != null ? 1 : 0) : (b ? 1 : 0)) != 0)
+            return Visibility.Collapsed;
+        return Visibility.Visible;
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter,
+        string language)
+    {
+        return !(value is Visibility && (Visibility)value == Visibility.Visible);
+    }
+}

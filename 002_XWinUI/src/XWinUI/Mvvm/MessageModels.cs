@@ -1,0 +1,9 @@
+namespace MvxAdapter.Mvvm;
+
+public enum MessageSeverity
+{
+    Info,
+    Success,
+    Warning,
+    Error,
+}

@@ -1,0 +1,6 @@
+namespace MvxAdapter.Navigation;
+
+public interface IBackButtonBehavior
+{
+    bool OnBackRequested();
+}

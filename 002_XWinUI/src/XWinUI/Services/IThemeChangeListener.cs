@@ -1,0 +1,6 @@
+namespace XWinUI.Services;
+
+public interface IThemeChangeListener
+{
+    void OnThemeChanged();
+}

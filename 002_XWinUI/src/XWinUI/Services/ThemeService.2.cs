@@ -1,0 +1,8 @@
+namespace XWinUI.Services;
+
+public enum AppTheme
+{
+    Light,
+    Dark,
+    System,
+}
