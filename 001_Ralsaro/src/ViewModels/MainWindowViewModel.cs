@@ -80,23 +80,23 @@ public class MainWindowViewModel : BindableBase, IDisposable
     {
         ShellMenuItems.Add(new ShellMenuItem(
             displayName: "Voice Changer",
-            imageSource: new Uri("ms-appx:///XWinUI/Assets/Icons/60/voice.png"),
+            iconUri: new Uri("ms-appx:///XWinUI/Assets/Icons/60/voice.png"),
             viewModelType: typeof(MainViewModel),
-            showInMainButtons: true,
+            selectsOnInvoked: true,
             actionAsync: null));
 
         ShellMenuItems.Add(new ShellMenuItem(
             displayName: "Soundboard",
-            imageSource: new Uri("ms-appx:///XWinUI/Assets/Icons/60/audio.png"),
+            iconUri: new Uri("ms-appx:///XWinUI/Assets/Icons/60/audio.png"),
             viewModelType: typeof(SoundboardViewModel),
-            showInMainButtons: true,
+            selectsOnInvoked: true,
             actionAsync: null));
 
         ShellMenuItems.Add(new ShellMenuItem(
             displayName: "Settings",
-            imageSource: new Uri("ms-appx:///XWinUI/Assets/Icons/60/settings.png"),
+            iconUri: new Uri("ms-appx:///XWinUI/Assets/Icons/60/settings.png"),
             viewModelType: typeof(SettingsViewModel),
-            showInMainButtons: true,
+            selectsOnInvoked: true,
             actionAsync: null));
     }
 
@@ -149,8 +149,8 @@ public class MainWindowViewModel : BindableBase, IDisposable
             MicAccessMessageKey,
             "Ralsaro doesn't have permission to use the microphone. Enable access to use the voice changer.",
             MessageSeverity.Warning,
-            actionTitle: "Open Settings",
-            action: OpenMicrophoneSettingsCommand);
+            actionContent: "Open Settings",
+            actionCommand: OpenMicrophoneSettingsCommand);
     }
 
     private void MicrophonePermission_AccessChanged(object? sender, bool isAllowed)
@@ -366,7 +366,7 @@ public class MainWindowViewModel : BindableBase, IDisposable
     {
         if (!_shellRouteRegistry.TryGetViewModelType(pageType, out var viewModelType) || viewModelType is null)
         {
-            _logger.LogWarning("No shell route is registered for page type {PageType}", pageType!.FullName);
+            _logger.LogWarning("No shell route is registered for page type {PageType}", pageType?.FullName);
             return;
         }
 
@@ -446,10 +446,10 @@ public class MainWindowViewModel : BindableBase, IDisposable
         RunOnUiThread(() => SelectedMenuItem = FindShellMenuItem(viewModelType));
     }
 
-    // Only Stopped resets the readouts.
+    // Only Idle (stopped) resets the readouts.
     private void AudioLevelSource_StateChanged(object? sender, AudioLevelSourceState state)
     {
-        if (state != AudioLevelSourceState.Stopped)
+        if (state != AudioLevelSourceState.Idle)
         {
             return;
         }

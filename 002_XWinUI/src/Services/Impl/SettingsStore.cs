@@ -136,7 +136,7 @@ public sealed class SettingsStore : ISettingsStore
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         // JSON has one number type; prefer an exact integer so a stored int doesn't come back a double.
-        JsonValueKind.Number => element.TryGetInt64(out var i) ? i : element.GetDouble(),
+        JsonValueKind.Number => element.TryGetInt64(out var i) ? (object)i : element.GetDouble(),
         JsonValueKind.Null or JsonValueKind.Undefined => null,
         // Nested object/array: keep the raw JSON text rather than guessing a CLR shape.
         _ => element.GetRawText(),
