@@ -1,0 +1,382 @@
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Ralsaro.Models;
+using Ralsaro.Services;
+using XWinUI.Services;
+using Xunit;
+
+namespace Ralsaro.Tests;
+
+/// <summary>
+/// The microphone side: the kept choice and gain, the shared session's choice of device and its fallback states,
+/// and the fold of interleaved capture blocks to mono. Windows' device layer, its privacy switch and the voice
+/// engine are stood in for; no WASAPI endpoint opens here, so every capture the session opens fails after the host
+/// has been told the device.
+/// </summary>
+public sealed class MicrophoneTests
+{
+    private static readonly MicrophoneDevice Headset = new("{0.0.1.00000000}.{headset}", "Headset Microphone");
+    private static readonly MicrophoneDevice Webcam = new("{0.0.1.00000000}.{webcam}", "Webcam Microphone");
+
+    [Fact]
+    public void SelectionAndGain_AreKeptAcrossARestartAndAnnounceChanges()
+    {
+        ReloadableSettings settings = new();
+        InputDeviceSelectionService selection = new(settings);
+        InputGainService gain = new(settings);
+        List<MicrophoneDevice?> selected = [];
+        List<double> gains = [];
+        selection.SelectedMicrophoneChanged += (_, microphone) => selected.Add(microphone);
+        gain.GainChanged += (_, value) => gains.Add(value);
+
+        Assert.Null(selection.SelectedMicrophone);
+        Assert.Equal(100, gain.Gain);
+
+        selection.SelectedMicrophone = Headset;
+        selection.SelectedMicrophone = Headset with { };
+        gain.Gain = 80;
+        gain.Gain = 80;
+
+        // An equal value is no change; a reload hands the whole-number gain back as a long.
+        Assert.Equal([Headset], selected);
+        Assert.Equal([80.0], gains);
+        ReloadableSettings restarted = settings.Reload();
+        Assert.Equal(Headset, new InputDeviceSelectionService(restarted).SelectedMicrophone);
+        Assert.Equal(80, new InputGainService(restarted).Gain);
+
+        // Back to "follow the system default".
+        selection.SelectedMicrophone = null;
+        Assert.Equal([Headset, null], selected);
+        Assert.Null(new InputDeviceSelectionService(settings.Reload()).SelectedMicrophone);
+    }
+
+    [Fact]
+    public async Task Session_CapturesTheChosenMicrophoneOrTheResolvedDefault()
+    {
+        FakeDevices devices = new() { Microphones = [Headset, Webcam] };
+        devices.Default = new(DefaultMicrophoneStatus.Resolved, Webcam);
+        FakeWatcher watcher = new();
+        FakeEngineHost host = new();
+        InputDeviceSelectionService selection = new(new ReloadableSettings());
+        InputGainService gain = new(new ReloadableSettings());
+        using MicrophoneSessionService session = NewSession(devices, watcher, selection, gain, new FakePermission(), host);
+
+        // No choice yet: Windows' default.
+        await session.StartAsync(CancellationToken.None);
+        Assert.True(watcher.IsStarted);
+        Assert.Equal([Webcam], host.Started);
+
+        selection.SelectedMicrophone = Headset;
+        await host.WaitForStartsAsync(2);
+        selection.SelectedMicrophone = new MicrophoneDevice("default", "System default");
+        await host.WaitForStartsAsync(3);
+        Assert.Equal([Webcam, Headset, Webcam], host.Started);
+
+        // The capture never opened here, so the host was stopped again each time and the session is idle.
+        await WaitUntilAsync(() => host.Stops == 3);
+        Assert.Null(session.ActiveDevice);
+        Assert.Equal(AudioLevelSourceState.Idle, session.State);
+        Assert.Equal(InputFallbackState.Normal, session.FallbackState);
+
+        // The host mirrors the gain the session applies: 100 % is unity.
+        Assert.Equal(1f, host.InputGain);
+        gain.Gain = 50;
+        Assert.Equal(0.5f, host.InputGain);
+    }
+
+    [Fact]
+    public async Task Session_ReportsAMissingChosenMicrophoneAndNoInput()
+    {
+        FakeDevices devices = new() { Microphones = [Webcam] };
+        FakeWatcher watcher = new();
+        FakeEngineHost host = new();
+        FakePermission permission = new();
+        ReloadableSettings settings = new();
+        InputDeviceSelectionService selection = new(settings) { SelectedMicrophone = Headset };
+        using MicrophoneSessionService session = NewSession(
+            devices, watcher, selection, new InputGainService(settings), permission, host);
+        List<InputFallbackState> fallbacks = [];
+        session.FallbackStateChanged += (_, state) =>
+        {
+            lock (fallbacks)
+            {
+                fallbacks.Add(state);
+            }
+        };
+
+        // The chosen headset is unplugged: capture stops instead of moving to the webcam.
+        await session.StartAsync(CancellationToken.None);
+        Assert.Equal(new InputFallbackState(InputFallbackKind.PreferredDisconnected, Headset.DisplayName), session.FallbackState);
+        Assert.Empty(host.Started);
+
+        // Plugged back in.
+        devices.Microphones = [Webcam, Headset];
+        watcher.RaiseInputDevicesChanged();
+        await host.WaitForStartsAsync(1);
+        Assert.Equal([Headset], host.Started);
+        Assert.Equal(InputFallbackState.Normal, session.FallbackState);
+
+        // Following the default when Windows has no microphone.
+        devices.Default = new(DefaultMicrophoneStatus.None, null);
+        selection.SelectedMicrophone = null;
+        await WaitUntilAsync(() => fallbacks.Count == 3);
+
+        // Without access there is nothing to capture, and no microphone fallback to report.
+        permission.Deny();
+        await WaitUntilAsync(() => fallbacks.Count == 4);
+        Assert.Equal(
+            [
+                new InputFallbackState(InputFallbackKind.PreferredDisconnected, Headset.DisplayName),
+                InputFallbackState.Normal,
+                new InputFallbackState(InputFallbackKind.NoInput, null),
+                InputFallbackState.Normal,
+            ],
+            fallbacks);
+        Assert.Equal([Headset], host.Started);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void MonoFolder_AveragesTheChannelsInUseAndLetsASilentOneLeaveAndRejoin(bool pcm16)
+    {
+        CaptureMonoFolder folder = new();
+        folder.Reset(2);
+
+        // 10 ms at 48 kHz: the left channel a square wave of 0.5, the right one silent and then at 0.3, in phase.
+        float[] silentRight = Fold(folder, pcm16, left: 0.5f, right: 0f);
+        float[] loudRight = Fold(folder, pcm16, left: 0.5f, right: 0.3f);
+
+        // A silent channel does not halve the voice; once it carries signal it joins the average again.
+        Assert.All(silentRight, (sample, i) => Assert.Equal(i % 2 == 0 ? 0.5f : -0.5f, sample, 0.001f));
+        Assert.All(loudRight, (sample, i) => Assert.Equal(i % 2 == 0 ? 0.4f : -0.4f, sample, 0.001f));
+    }
+
+    private static float[] Fold(CaptureMonoFolder folder, bool pcm16, float left, float right)
+    {
+        const int Frames = 480;
+        float[] interleaved = new float[Frames * 2];
+        for (int frame = 0; frame < Frames; frame++)
+        {
+            float sign = frame % 2 == 0 ? 1f : -1f;
+            interleaved[2 * frame] = sign * left;
+            interleaved[2 * frame + 1] = sign * right;
+        }
+
+        float[] mono = [];
+        int folded = pcm16
+            ? folder.FoldPcm16(
+                MemoryMarshal.AsBytes<short>(Array.ConvertAll(interleaved, s => (short)Math.Round(s * 32768f))),
+                2,
+                48000,
+                ref mono)
+            : folder.FoldFloat32(MemoryMarshal.AsBytes<float>(interleaved), 2, 48000, ref mono);
+        Assert.Equal(Frames, folded);
+        return mono[..Frames];
+    }
+
+    private static MicrophoneSessionService NewSession(
+        FakeDevices devices,
+        FakeWatcher watcher,
+        IInputDeviceSelectionService selection,
+        IInputGainService gain,
+        FakePermission permission,
+        FakeEngineHost host) => new(
+            NullLogger<MicrophoneSessionService>.Instance,
+            devices,
+            watcher,
+            selection,
+            gain,
+            permission,
+            host);
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (int i = 0; i < 500 && !condition(); i++)
+        {
+            await Task.Delay(10);
+        }
+
+        Assert.True(condition());
+    }
+
+    /// <summary>Windows' capture endpoints as the test sets them.</summary>
+    private sealed class FakeDevices : IAudioDeviceService
+    {
+        public volatile IReadOnlyList<MicrophoneDevice> Microphones = [];
+
+        public volatile DefaultMicrophoneResolution Default = new(DefaultMicrophoneStatus.None, null);
+
+        public Task<IReadOnlyList<MicrophoneDevice>> GetMicrophonesAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(Microphones);
+
+        public Task<DefaultMicrophoneResolution> GetDefaultMicrophoneAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(Default);
+
+        public MicrophoneDevice FindVirtualMicrophone() => null!;
+    }
+
+    /// <summary>Endpoint notifications raised by the test.</summary>
+    private sealed class FakeWatcher : IAudioDeviceWatcher
+    {
+        public event EventHandler? InputDevicesChanged;
+
+        public event EventHandler? DefaultRenderDeviceChanged;
+
+        public bool IsStarted { get; private set; }
+
+        public void Start() => IsStarted = true;
+
+        public void Stop() => IsStarted = false;
+
+        public void RaiseInputDevicesChanged() => InputDevicesChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Windows' microphone privacy switch, turned by the test.</summary>
+    private sealed class FakePermission : IMicrophonePermissionService
+    {
+        public bool IsAllowed { get; private set; } = true;
+
+        public event EventHandler<bool>? AccessChanged;
+
+        public Task<bool> EnsureAccessAsync(CancellationToken cancellationToken) => Task.FromResult(IsAllowed);
+
+        public void Deny()
+        {
+            IsAllowed = false;
+            AccessChanged?.Invoke(this, false);
+        }
+    }
+
+    /// <summary>Records the capture hand-off; converts nothing.</summary>
+    private sealed class FakeEngineHost : IVoiceEngineHost
+    {
+        private readonly List<MicrophoneDevice> _started = [];
+
+        public List<MicrophoneDevice> Started
+        {
+            get
+            {
+                lock (_started)
+                {
+                    return [.. _started];
+                }
+            }
+        }
+
+        public int Stops;
+
+        public MicrophoneDevice ActiveCaptureDevice => null!;
+
+        public event EventHandler<AudioLevels>? LevelsChanged;
+
+        public event EventHandler<bool>? CaptureRunningChanged;
+
+        public event EventHandler<VoiceEngineFault>? FaultChanged;
+
+        public VoiceEngineFault Fault => VoiceEngineFault.None;
+
+        public float InputGain { get; set; }
+
+        public bool IsSpeakerOutputEnabled { get; set; }
+
+        public bool IsLive => false;
+
+        public Task StartCaptureAsync(MicrophoneDevice device, CancellationToken cancellationToken)
+        {
+            lock (_started)
+            {
+                _started.Add(device);
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public Task StopCaptureAsync()
+        {
+            Interlocked.Increment(ref Stops);
+            return Task.CompletedTask;
+        }
+
+        public Task WaitForStartsAsync(int count) => WaitUntilAsync(() => Started.Count >= count);
+
+        public Task InitializeAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public bool IsModelReady(string modelId) => false;
+
+        public bool IsModelInUse(string modelId) => false;
+
+        public bool IsModelResident(string modelId) => false;
+
+        public Task<bool> EnsureModelLoadedAsync(string modelId, CancellationToken cancellationToken) => Task.FromResult(false);
+
+        public void SetTargetPitchHz(double hz)
+        {
+        }
+
+        public void SetIntonation(double intensity)
+        {
+        }
+
+        public void SetOutputGainDb(double decibels)
+        {
+        }
+
+        public void SetFormantSemitones(double semitones)
+        {
+        }
+
+        public void SetReverb(double amount)
+        {
+        }
+
+        public void SetBypass(bool bypassed)
+        {
+        }
+
+        public void SetStreamGeometry(EngineStreamGeometry geometry)
+        {
+        }
+
+        public Task<GoLiveResult> TryGoLiveAsync(CancellationToken cancellationToken) => Task.FromResult(GoLiveResult.Ok);
+
+        public void StopLive()
+        {
+        }
+
+        public Task ShutdownAsync() => Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// In-memory settings (the real store's file is shared by every test in the run) whose reload goes through
+    /// JSON the way SettingsStore's file does, so a whole number comes back as a long.
+    /// </summary>
+    private sealed class ReloadableSettings : ISettingsStore
+    {
+        private readonly Dictionary<string, object?> _values = new();
+
+        public object ReadValue(string key) => _values.GetValueOrDefault(key)!;
+
+        public void SaveValue(string key, object? value) => _values[key] = value;
+
+        public void RemoveKey(string key) => _values.Remove(key);
+
+        public ReloadableSettings Reload()
+        {
+            ReloadableSettings reloaded = new();
+            var raw = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(_values))!;
+            foreach (var (key, element) in raw)
+            {
+                reloaded._values[key] = element.ValueKind switch
+                {
+                    JsonValueKind.String => element.GetString(),
+                    JsonValueKind.Number => element.TryGetInt64(out long whole) ? whole : element.GetDouble(),
+                    _ => null,
+                };
+            }
+
+            return reloaded;
+        }
+    }
+}
