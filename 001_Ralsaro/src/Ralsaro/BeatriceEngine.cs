@@ -148,10 +148,10 @@ namespace BeatriceSharp
                 return;
             }
 
-            torch.num_threads = Math.Min(TorchThreads, Environment.ProcessorCount);
+            torch.set_num_threads(Math.Min(TorchThreads, Environment.ProcessorCount));
             try
             {
-                torch.num_interop_threads = 1;
+                torch.set_num_interop_threads(1);
             }
             catch (Exception)
             {
