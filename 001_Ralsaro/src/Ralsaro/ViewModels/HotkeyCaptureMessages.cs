@@ -6,7 +6,7 @@ internal static class HotkeyCaptureMessages
 {
     public static string For(HotkeyRejection rejection, HotkeyDefinition hotkey)
     {
-        if (rejection != HotkeyRejection.NoModifier)
+        if (rejection != HotkeyRejection.NeedsModifier)
         {
             return "That key can't be used as a hotkey";
         }
