@@ -735,7 +735,7 @@ public class SettingsViewModel : ViewModelBase
 
         // Only a removal or a completed installation changes what is downloaded;
         // every other state leaves the list as it is.
-        if (status.State is not (VoiceModelState.NotDownloaded or VoiceModelState.Installed))
+        if (status.State is not (VoiceModelState.NotInstalled or VoiceModelState.Installed))
         {
             return;
         }

@@ -66,7 +66,7 @@ public sealed class VoiceCardViewModel : BindableBase
     public string DownloadPercentText => $"{(int)_downloadPercent}";
     public bool IsInstalled => _downloadState == VoiceModelState.Installed;
     public bool IsNotInstalled => _downloadState == VoiceModelState.NotInstalled;
-    public bool IsDownloading => _downloadState is VoiceModelState.Downloading or VoiceModelState.Paused;
+    public bool IsDownloading => _downloadState is VoiceModelState.Downloading or VoiceModelState.Queued;
     public bool IsFailed => _downloadState == VoiceModelState.Failed;
     public bool CanDownload => _downloadState is VoiceModelState.NotInstalled or VoiceModelState.Failed;
     public bool IsSelectable => IsNoEffect || IsInstalled;

@@ -13,17 +13,20 @@ namespace Ralsaro.Services;
 /// </summary>
 public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposable
 {
-    private const string BaseUrl = "https://voice-models.example/";
+    public const string ServerAddressKey = "VoiceModelServerAddress";
+    private const string DefaultServerAddress = "https://voice-models.example/";
 
     private readonly ConcurrentDictionary<string, VoiceModelStatus> _statuses = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, bool> _inFlight = new(StringComparer.Ordinal);
     private readonly IDownloadManagerService _downloads;
+    private readonly ISettingsStore _settings;
     private readonly ILogger<VoiceModelStoreService> _logger;
     private volatile bool _isShutdown;
 
-    public VoiceModelStoreService(IDownloadManagerService downloads, ILogger<VoiceModelStoreService> logger)
+    public VoiceModelStoreService(IDownloadManagerService downloads, ISettingsStore settings, ILogger<VoiceModelStoreService> logger)
     {
         _downloads = downloads;
+        _settings = settings;
         _logger = logger;
 
         Directory.CreateDirectory(DownloadedDirectory);
@@ -32,6 +35,10 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
     }
 
     public event EventHandler<VoiceModelStatus>? StatusChanged;
+
+    /// <summary>The voice-model server's address: the stored setting, or the fixed default.</summary>
+    public static string ServerAddress(ISettingsStore settings) =>
+        settings.ReadValue(ServerAddressKey) is string address ? address : DefaultServerAddress;
 
     private static string BundledDirectory => Path.Combine(AppContext.BaseDirectory, "VoiceModels");
     private static string DownloadedDirectory => Path.Combine(AppStoragePaths.LocalFolder, "VoiceModels");
@@ -82,6 +89,30 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
         }
     }
 
+    public bool TryRemove(string modelId)
+    {
+        if (string.IsNullOrEmpty(modelId))
+            return false;
+
+        string path = DownloadedModelPath(modelId);
+
+        if (!File.Exists(path))
+            return false;
+
+        try
+        {
+            File.Delete(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger.LogWarning(ex, "Could not remove the voice model at {Path}.", path);
+            return false;
+        }
+
+        Publish(new VoiceModelStatus(modelId, VoiceModelState.NotInstalled));
+        return true;
+    }
+
     public void StartDownload(VoiceProfile voice)
     {
         if (_isShutdown || voice is null || string.IsNullOrEmpty(voice.ModelId))
@@ -109,7 +140,7 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
 
         try
         {
-            _downloads.Enqueue(DownloadRequest.ForUrl(new Uri(new Uri(BaseUrl), voice.RemoteFile), DownloadedModelPath(modelId), modelId));
+            _downloads.Enqueue(DownloadRequest.ForUrl(new Uri(new Uri(ServerAddress(_settings)), voice.RemoteFile), DownloadedModelPath(modelId), modelId));
         }
         catch (Exception ex)
         {
@@ -133,7 +164,6 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
 
         switch (snapshot.Status)
         {
-            case DownloadStatus.Pending:
             case DownloadStatus.Queued:
                 Publish(new VoiceModelStatus(modelId, VoiceModelState.Queued, 0));
                 break;
@@ -144,7 +174,7 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
                 Forget(modelId);
                 Publish(Settle(modelId, snapshot));
                 break;
-            case DownloadStatus.Faulted:
+            case DownloadStatus.Failed:
                 Forget(modelId);
                 _logger.LogError("Voice model '{ModelId}' failed to download: {Error}", modelId, snapshot.Error);
                 Publish(new VoiceModelStatus(modelId, VoiceModelState.Failed, 0, snapshot.Error ?? "The download failed."));
