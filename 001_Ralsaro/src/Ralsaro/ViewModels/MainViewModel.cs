@@ -450,8 +450,8 @@ public class MainViewModel : ViewModelBase
                     _toastService.Dismiss(VoiceReadyToastKey);
                     _toastService.Show(new ToastRequest(
                         $"Loading voice “{voice.DisplayName}”…",
-                        severity: ToastSeverity.Information,
-                        key: VoiceLoadingToastKey));
+                        Severity: ToastSeverity.Info,
+                        Key: VoiceLoadingToastKey));
                 }
 
                 var loaded = await _voiceEngineHost
@@ -468,8 +468,8 @@ public class MainViewModel : ViewModelBase
                 {
                     _toastService.Show(new ToastRequest(
                         $"Couldn’t load voice “{voice.DisplayName}”.",
-                        severity: ToastSeverity.Error,
-                        key: VoiceLoadingToastKey));
+                        Severity: ToastSeverity.Error,
+                        Key: VoiceLoadingToastKey));
                     return;
                 }
             }
@@ -483,8 +483,8 @@ public class MainViewModel : ViewModelBase
             UpdateEngineBypass();
             _toastService.Show(new ToastRequest(
                 $"Voice “{voice.DisplayName}” is ready.",
-                severity: ToastSeverity.Success,
-                key: VoiceReadyToastKey));
+                Severity: ToastSeverity.Success,
+                Key: VoiceReadyToastKey));
         }
         catch (OperationCanceledException)
         {
@@ -494,8 +494,8 @@ public class MainViewModel : ViewModelBase
             Logger.LogError(exception, "Activating voice '{Voice}' failed.", voice.DisplayName);
             _toastService.Show(new ToastRequest(
                 $"Couldn’t load voice “{voice.DisplayName}”.",
-                severity: ToastSeverity.Error,
-                key: VoiceLoadingToastKey));
+                Severity: ToastSeverity.Error,
+                Key: VoiceLoadingToastKey));
         }
     }
 
@@ -851,7 +851,7 @@ public class MainViewModel : ViewModelBase
                     "Output To Speaker",
                     DialogButtons.OkCancel,
                     DialogSeverity.Warning,
-                    PrimaryButtonText: "Turn On",
+                    PrimaryText: "Turn On",
                     CheckBoxText: "Don't show this warning again"),
                 cancellationToken)
                 .ConfigureAwait(true);
@@ -1127,7 +1127,7 @@ public class MainViewModel : ViewModelBase
         }
 
         EngineStatusBadge.Update(_selectedVoice?.IsNoEffect ?? false
-            ? VoiceEngineStatus.Standby
+            ? VoiceEngineStatus.NoEffect
             : VoiceEngineStatus.Active);
     }
 
@@ -1242,9 +1242,9 @@ public class MainViewModel : ViewModelBase
                             "Hotkey in use",
                             DialogButtons.YesNoCancel,
                             DialogSeverity.Warning,
-                            PrimaryButtonText: "Override",
-                            SecondaryButtonText: "Press another key",
-                            CloseButtonText: "Cancel"),
+                            PrimaryText: "Override",
+                            SecondaryText: "Press another key",
+                            CancelText: "Cancel"),
                         capture.Token)
                         .ConfigureAwait(true);
 
