@@ -1,4 +1,4 @@
-using Microsoft.UI.Win32Interop;
+using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using MvvmCross;

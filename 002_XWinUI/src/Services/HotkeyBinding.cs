@@ -14,5 +14,6 @@ public readonly record struct HotkeyBinding(HotkeyTarget Target, HotkeyDefinitio
 
 /// <summary>
 /// A single hotkey's change notification: which target changed and the hotkey it now resolves to.
+/// <see cref="Hotkey"/> is null once the target is unbound.
 /// </summary>
-public readonly record struct HotkeyBindingChange(HotkeyTarget Target, HotkeyDefinition Hotkey);
+public readonly record struct HotkeyBindingChange(HotkeyTarget Target, HotkeyDefinition? Hotkey);

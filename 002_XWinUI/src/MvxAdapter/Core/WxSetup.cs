@@ -111,7 +111,7 @@ public class WxSetup<TApplication> : MvxWindowsSetup<TApplication> where TApplic
                     options.FileSizeLimitBytes = 10L * 1024 * 1024; // 10 MB
                     options.MaxRollingFiles = 10;
                     // 書き込みに失敗したら別名の新しいファイルへ切り替える。
-                    options.HandleFileError = (err) => err.UseNewLogFileName($"{LogFileName}-{Guid.NewGuid():N}.log");
+                    options.HandleFileError = (err) => err.UseNewLogFileName(Path.Combine(logDir, $"{LogFileName}-{Guid.NewGuid():N}.log"));
                 });
         }
         catch (Exception)

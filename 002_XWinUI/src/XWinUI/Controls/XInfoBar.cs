@@ -190,6 +190,11 @@ public sealed class XInfoBar : Control, IThemeChangeListener
         {
             _index = e.NewStartingIndex;
         }
+        else if (e.Action == NotifyCollectionChangedAction.Remove && e.OldStartingIndex >= 0 && e.OldStartingIndex < _index)
+        {
+            // Keep showing the same message when one before it goes away.
+            _index--;
+        }
 
         UpdateUI();
     }

@@ -146,7 +146,14 @@ public sealed class ToastService : IToastService, IDisposable
             return;
         }
 
-        _dispatcher.Post(() => RemoveCore(toast));
+        // Re-armed meanwhile (a repeat counted up): the new timer decides.
+        _dispatcher.Post(() =>
+        {
+            if (!token.IsCancellationRequested)
+            {
+                RemoveCore(toast);
+            }
+        });
     }
 
     private void CancelTimer(ToastItem toast)
