@@ -215,13 +215,13 @@ public class Card : ContentControl
 		set => SetValue(CommandParameterProperty, value);
 	}
 
-	internal double BorderThicknessValue
+	public double BorderThicknessValue
 	{
 		get => (double)GetValue(BorderThicknessValueProperty);
 		set => SetValue(BorderThicknessValueProperty, value);
 	}
 
-	internal double CornerRadiusValue
+	public double CornerRadiusValue
 	{
 		get => (double)GetValue(CornerRadiusValueProperty);
 		set => SetValue(CornerRadiusValueProperty, value);

@@ -106,7 +106,7 @@ public class XButton : Button
         set => SetValue(ShadowOffsetProperty, value);
     }
 
-    internal double ShadowCornerRadius
+    public double ShadowCornerRadius
     {
         get => (double)GetValue(ShadowCornerRadiusProperty);
         set => SetValue(ShadowCornerRadiusProperty, value);
