@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using XWinUI.Services;
 using Xunit;
@@ -9,21 +8,32 @@ namespace Ralsaro.Tests;
 
 public sealed class DownloadTests : IDisposable
 {
+    private const string ETag = "\"v1\"";
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ralsaro-downloads-" + Guid.NewGuid().ToString("N"));
     private readonly byte[] _content = new byte[600 * 1024];
     private readonly HttpClient _http = new(new HttpClientHandler { UseProxy = false });
-    private readonly FileServer _server;
+    private readonly ConcurrentQueue<(string? Range, string? IfRange)> _requests = new();
+    private readonly TaskCompletionSource _release = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly LocalServer _server;
+    private readonly Uri _url;
+    private bool _honourRange = true;
+
+    // A full download sends this many bytes, then holds the connection until the server is disposed.
+    private int? _stallAfterBytes;
+    private HttpStatusCode? _failWith;
 
     public DownloadTests()
     {
         new Random(7).NextBytes(_content);
-        _server = new FileServer(_content);
+        _server = new LocalServer(RespondAsync);
+        _url = new Uri(_server.Address + "file.bin");
     }
 
     public void Dispose()
     {
+        _release.TrySetResult();
         _server.Dispose();
         _http.Dispose();
 
@@ -48,7 +58,7 @@ public sealed class DownloadTests : IDisposable
         using (var manager = CreateManager())
         {
             var done = await WaitFor(manager, s => s.Status == DownloadStatus.Completed,
-                () => manager.Enqueue(DownloadRequest.ForUrl(_server.Url, destination, "model")));
+                () => manager.Enqueue(DownloadRequest.ForUrl(_url, destination, "model")));
             Assert.Equal((destination, (long)_content.Length), (done.DestinationPath, done.BytesDownloaded));
             await manager.FlushAsync(CancellationToken.None);
         }
@@ -66,8 +76,8 @@ public sealed class DownloadTests : IDisposable
     public async Task PausedDownload_ResumesInTheNextRunFromItsPartFile()
     {
         var destination = Path.Combine(_root, "files", "voice.bin");
-        var request = DownloadRequest.ForUrl(_server.Url, destination, "voice");
-        _server.StallAfterBytes = 300 * 1024;
+        var request = DownloadRequest.ForUrl(_url, destination, "voice");
+        _stallAfterBytes = 300 * 1024;
 
         Guid id = default;
         using (var firstRun = CreateManager())
@@ -81,7 +91,7 @@ public sealed class DownloadTests : IDisposable
         Assert.InRange(partLength, 1, _content.Length - 1);
 
         // The journal brings the job back paused; enqueueing it again supplies its source.
-        _server.StallAfterBytes = null;
+        _stallAfterBytes = null;
         using var nextRun = CreateManager();
         await nextRun.RestoreAsync(CancellationToken.None);
         Assert.Equal(DownloadStatus.Paused, Assert.Single(nextRun.GetSnapshots()).Status);
@@ -89,8 +99,8 @@ public sealed class DownloadTests : IDisposable
         await WaitFor(nextRun, s => s.Status == DownloadStatus.Completed, () => nextRun.Resume(id));
 
         Assert.Equal(_content, await File.ReadAllBytesAsync(destination));
-        var resumed = _server.Requests.Last();
-        Assert.Equal(($"bytes={partLength}-", FileServer.ETag), (resumed.Range, resumed.IfRange));
+        var resumed = _requests.Last();
+        Assert.Equal(($"bytes={partLength}-", ETag), (resumed.Range, resumed.IfRange));
     }
 
     [Fact]
@@ -99,13 +109,13 @@ public sealed class DownloadTests : IDisposable
         var destination = Path.Combine(_root, "files", "clip.wav");
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         await File.WriteAllBytesAsync(DownloadPaths.PartPathFor(destination, "clip"), new byte[1000]);
-        _server.HonourRange = false;
+        _honourRange = false;
 
         using var manager = CreateManager();
         await WaitFor(manager, s => s.Status == DownloadStatus.Completed,
-            () => manager.Enqueue(DownloadRequest.ForUrl(_server.Url, destination, "clip")));
+            () => manager.Enqueue(DownloadRequest.ForUrl(_url, destination, "clip")));
 
-        Assert.Equal("bytes=1000-", Assert.Single(_server.Requests).Range);
+        Assert.Equal("bytes=1000-", Assert.Single(_requests).Range);
         Assert.Equal(_content, await File.ReadAllBytesAsync(destination));
     }
 
@@ -113,15 +123,15 @@ public sealed class DownloadTests : IDisposable
     public async Task FailedDownload_IsReportedAndRetriedByEnqueueingItAgain()
     {
         var destination = Path.Combine(_root, "files", "model.bin");
-        var request = DownloadRequest.ForUrl(_server.Url, destination, "model");
-        _server.FailWith = HttpStatusCode.NotFound;
+        var request = DownloadRequest.ForUrl(_url, destination, "model");
+        _failWith = HttpStatusCode.NotFound;
 
         using var manager = CreateManager();
         Guid id = default;
         var failed = await WaitFor(manager, s => s.Status == DownloadStatus.Failed, () => id = manager.Enqueue(request));
         Assert.Contains("404", failed.Error);
 
-        _server.FailWith = null;
+        _failWith = null;
         var done = await WaitFor(manager, s => s.Status == DownloadStatus.Completed, () => manager.Enqueue(request));
         Assert.Equal(id, done.Id);
         Assert.Equal(_content, await File.ReadAllBytesAsync(destination));
@@ -162,105 +172,36 @@ public sealed class DownloadTests : IDisposable
         public IDataStore ForFolder(string absolutePath) => _stores.ForFolder(absolutePath);
     }
 
-    // Serves one file on 127.0.0.1 with an ETag and byte ranges (honouring If-Range), like a model host.
-    private sealed class FileServer : IDisposable
+    // Serves the one file with an ETag and byte ranges (honouring If-Range), like a model host.
+    private async Task RespondAsync(HttpListenerContext context)
     {
-        public const string ETag = "\"v1\"";
-
-        private readonly HttpListener _listener = new();
-        private readonly byte[] _content;
-        private readonly TaskCompletionSource _release = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public FileServer(byte[] content)
+        var response = context.Response;
+        var range = context.Request.Headers["Range"];
+        var ifRange = context.Request.Headers["If-Range"];
+        _requests.Enqueue((range, ifRange));
+        if (_failWith is { } status)
         {
-            _content = content;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Url = new Uri($"http://127.0.0.1:{port}/file.bin");
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
+            response.StatusCode = (int)status;
+            return;
         }
 
-        public Uri Url { get; }
-
-        public bool HonourRange { get; set; } = true;
-
-        /// <summary>A full download sends this many bytes, then holds the connection until disposed.</summary>
-        public int? StallAfterBytes { get; set; }
-
-        public HttpStatusCode? FailWith { get; set; }
-
-        public ConcurrentQueue<(string? Range, string? IfRange)> Requests { get; } = new();
-
-        private async Task ServeAsync()
+        response.AddHeader("ETag", ETag);
+        var start = 0;
+        if (_honourRange && range is not null && (ifRange is null || ifRange == ETag))
         {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-
-                _ = Task.Run(() => RespondAsync(context));
-            }
+            start = int.Parse(range["bytes=".Length..].TrimEnd('-'));
+            response.StatusCode = (int)HttpStatusCode.PartialContent;
+            response.AddHeader("Content-Range", $"bytes {start}-{_content.Length - 1}/{_content.Length}");
         }
 
-        private async Task RespondAsync(HttpListenerContext context)
+        response.ContentLength64 = _content.Length - start;
+        var stallAt = start == 0 && _stallAfterBytes is { } stall ? stall : _content.Length;
+        await response.OutputStream.WriteAsync(_content.AsMemory(start, stallAt - start));
+        if (stallAt < _content.Length)
         {
-            var response = context.Response;
-            try
-            {
-                var range = context.Request.Headers["Range"];
-                var ifRange = context.Request.Headers["If-Range"];
-                Requests.Enqueue((range, ifRange));
-                if (FailWith is { } status)
-                {
-                    response.StatusCode = (int)status;
-                    response.Close();
-                    return;
-                }
-
-                response.AddHeader("ETag", ETag);
-                var start = 0;
-                if (HonourRange && range is not null && (ifRange is null || ifRange == ETag))
-                {
-                    start = int.Parse(range["bytes=".Length..].TrimEnd('-'));
-                    response.StatusCode = (int)HttpStatusCode.PartialContent;
-                    response.AddHeader("Content-Range", $"bytes {start}-{_content.Length - 1}/{_content.Length}");
-                }
-
-                response.ContentLength64 = _content.Length - start;
-                var stallAt = start == 0 && StallAfterBytes is { } stall ? stall : _content.Length;
-                await response.OutputStream.WriteAsync(_content.AsMemory(start, stallAt - start));
-                if (stallAt < _content.Length)
-                {
-                    await response.OutputStream.FlushAsync();
-                    await _release.Task;
-                    await response.OutputStream.WriteAsync(_content.AsMemory(stallAt));
-                }
-
-                response.Close();
-            }
-            catch (Exception)
-            {
-                // The client went away (a paused download) or the server is stopping.
-                response.Abort();
-            }
-        }
-
-        public void Dispose()
-        {
-            _release.TrySetResult();
-            _listener.Close();
+            await response.OutputStream.FlushAsync();
+            await _release.Task;
+            await response.OutputStream.WriteAsync(_content.AsMemory(stallAt));
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Ralsaro.Services;
 using Windows.System;
@@ -136,45 +135,5 @@ public class HotkeyTests
         var changes = new List<HotkeyBindingChange>();
         registry.BindingChanged += (_, change) => changes.Add(change);
         return changes;
-    }
-
-    /// <summary>Stands in for the system-wide keyboard hook, which needs Windows.</summary>
-    private sealed class FakeKeyboard : IGlobalHotkeyService
-    {
-        public event EventHandler<HotkeyDefinition>? Pressed;
-
-        public bool IsStarted { get; private set; }
-
-        public void Start() => IsStarted = true;
-
-        public void Stop() => IsStarted = false;
-
-        public Task<HotkeyDefinition> CaptureNextAsync(CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
-
-        public void Press(HotkeyDefinition hotkey) => Pressed?.Invoke(this, hotkey);
-    }
-
-    /// <summary>An in-memory settings store whose reload keeps what a JSON settings file would.</summary>
-    private sealed class MemorySettings : ISettingsStore
-    {
-        private readonly Dictionary<string, object?> _values = new();
-
-        public object ReadValue(string key) => _values.GetValueOrDefault(key)!;
-
-        public void SaveValue(string key, object? value) => _values[key] = value;
-
-        public void RemoveKey(string key) => _values.Remove(key);
-
-        public MemorySettings Reload()
-        {
-            var reloaded = new MemorySettings();
-            foreach (var (key, element) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(_values))!)
-            {
-                reloaded._values[key] = element.ValueKind == JsonValueKind.String ? element.GetString() : element.GetRawText();
-            }
-
-            return reloaded;
-        }
     }
 }

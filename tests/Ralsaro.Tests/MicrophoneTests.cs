@@ -1,9 +1,7 @@
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Ralsaro.Models;
 using Ralsaro.Services;
-using XWinUI.Services;
 using Xunit;
 
 namespace Ralsaro.Tests;
@@ -22,7 +20,7 @@ public sealed class MicrophoneTests
     [Fact]
     public void SelectionAndGain_AreKeptAcrossARestartAndAnnounceChanges()
     {
-        ReloadableSettings settings = new();
+        MemorySettings settings = new();
         InputDeviceSelectionService selection = new(settings);
         InputGainService gain = new(settings);
         List<MicrophoneDevice?> selected = [];
@@ -41,7 +39,7 @@ public sealed class MicrophoneTests
         // An equal value is no change; a reload hands the whole-number gain back as a long.
         Assert.Equal([Headset], selected);
         Assert.Equal([80.0], gains);
-        ReloadableSettings restarted = settings.Reload();
+        MemorySettings restarted = settings.Reload();
         Assert.Equal(Headset, new InputDeviceSelectionService(restarted).SelectedMicrophone);
         Assert.Equal(80, new InputGainService(restarted).Gain);
 
@@ -54,17 +52,16 @@ public sealed class MicrophoneTests
     [Fact]
     public async Task Session_CapturesTheChosenMicrophoneOrTheResolvedDefault()
     {
-        FakeDevices devices = new() { Microphones = [Headset, Webcam] };
+        FakeAudioDevices devices = new() { Microphones = [Headset, Webcam] };
         devices.Default = new(DefaultMicrophoneStatus.Resolved, Webcam);
-        FakeWatcher watcher = new();
         FakeEngineHost host = new();
-        InputDeviceSelectionService selection = new(new ReloadableSettings());
-        InputGainService gain = new(new ReloadableSettings());
-        using MicrophoneSessionService session = NewSession(devices, watcher, selection, gain, new FakePermission(), host);
+        InputDeviceSelectionService selection = new(new MemorySettings());
+        InputGainService gain = new(new MemorySettings());
+        using MicrophoneSessionService session = NewSession(devices, selection, gain, new FakePermission(), host);
 
         // No choice yet: Windows' default.
         await session.StartAsync(CancellationToken.None);
-        Assert.True(watcher.IsStarted);
+        Assert.True(devices.IsStarted);
         Assert.Equal([Webcam], host.Started);
 
         selection.SelectedMicrophone = Headset;
@@ -88,14 +85,13 @@ public sealed class MicrophoneTests
     [Fact]
     public async Task Session_ReportsAMissingChosenMicrophoneAndNoInput()
     {
-        FakeDevices devices = new() { Microphones = [Webcam] };
-        FakeWatcher watcher = new();
+        FakeAudioDevices devices = new() { Microphones = [Webcam] };
         FakeEngineHost host = new();
         FakePermission permission = new();
-        ReloadableSettings settings = new();
+        MemorySettings settings = new();
         InputDeviceSelectionService selection = new(settings) { SelectedMicrophone = Headset };
         using MicrophoneSessionService session = NewSession(
-            devices, watcher, selection, new InputGainService(settings), permission, host);
+            devices, selection, new InputGainService(settings), permission, host);
         List<InputFallbackState> fallbacks = [];
         session.FallbackStateChanged += (_, state) =>
         {
@@ -112,7 +108,7 @@ public sealed class MicrophoneTests
 
         // Plugged back in.
         devices.Microphones = [Webcam, Headset];
-        watcher.RaiseInputDevicesChanged();
+        devices.RaiseInputDevicesChanged();
         await host.WaitForStartsAsync(1);
         Assert.Equal([Headset], host.Started);
         Assert.Equal(InputFallbackState.Normal, session.FallbackState);
@@ -177,15 +173,14 @@ public sealed class MicrophoneTests
     }
 
     private static MicrophoneSessionService NewSession(
-        FakeDevices devices,
-        FakeWatcher watcher,
+        FakeAudioDevices devices,
         IInputDeviceSelectionService selection,
         IInputGainService gain,
         FakePermission permission,
         FakeEngineHost host) => new(
             NullLogger<MicrophoneSessionService>.Instance,
             devices,
-            watcher,
+            devices,
             selection,
             gain,
             permission,
@@ -199,38 +194,6 @@ public sealed class MicrophoneTests
         }
 
         Assert.True(condition());
-    }
-
-    /// <summary>Windows' capture endpoints as the test sets them.</summary>
-    private sealed class FakeDevices : IAudioDeviceService
-    {
-        public volatile IReadOnlyList<MicrophoneDevice> Microphones = [];
-
-        public volatile DefaultMicrophoneResolution Default = new(DefaultMicrophoneStatus.None, null);
-
-        public Task<IReadOnlyList<MicrophoneDevice>> GetMicrophonesAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(Microphones);
-
-        public Task<DefaultMicrophoneResolution> GetDefaultMicrophoneAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(Default);
-
-        public MicrophoneDevice FindVirtualMicrophone() => null!;
-    }
-
-    /// <summary>Endpoint notifications raised by the test.</summary>
-    private sealed class FakeWatcher : IAudioDeviceWatcher
-    {
-        public event EventHandler? InputDevicesChanged;
-
-        public event EventHandler? DefaultRenderDeviceChanged;
-
-        public bool IsStarted { get; private set; }
-
-        public void Start() => IsStarted = true;
-
-        public void Stop() => IsStarted = false;
-
-        public void RaiseInputDevicesChanged() => InputDevicesChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Windows' microphone privacy switch, turned by the test.</summary>
@@ -346,37 +309,5 @@ public sealed class MicrophoneTests
         }
 
         public Task ShutdownAsync() => Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// In-memory settings (the real store's file is shared by every test in the run) whose reload goes through
-    /// JSON the way SettingsStore's file does, so a whole number comes back as a long.
-    /// </summary>
-    private sealed class ReloadableSettings : ISettingsStore
-    {
-        private readonly Dictionary<string, object?> _values = new();
-
-        public object ReadValue(string key) => _values.GetValueOrDefault(key)!;
-
-        public void SaveValue(string key, object? value) => _values[key] = value;
-
-        public void RemoveKey(string key) => _values.Remove(key);
-
-        public ReloadableSettings Reload()
-        {
-            ReloadableSettings reloaded = new();
-            var raw = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(_values))!;
-            foreach (var (key, element) in raw)
-            {
-                reloaded._values[key] = element.ValueKind switch
-                {
-                    JsonValueKind.String => element.GetString(),
-                    JsonValueKind.Number => element.TryGetInt64(out long whole) ? whole : element.GetDouble(),
-                    _ => null,
-                };
-            }
-
-            return reloaded;
-        }
     }
 }

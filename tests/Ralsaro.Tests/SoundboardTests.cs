@@ -1,13 +1,10 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.UI.Xaml;
 using NAudio.Wave;
 using Ralsaro.Models;
 using Ralsaro.Services;
 using Ralsaro.ViewModels;
 using Windows.System;
-using XWinUI.Controls;
 using XWinUI.Services;
 using Xunit;
 
@@ -189,9 +186,9 @@ public sealed class SoundboardTests
 
         public MemorySettings Settings { get; }
         public FakeKeyboard Keyboard { get; } = new();
-        public QueuedDispatcher Ui { get; } = new();
+        public TestDispatcher Ui { get; } = new(queuePosts: true);
         public FakePlayback Playback { get; } = new();
-        public OverridingDialogs Dialogs { get; } = new();
+        public AnsweringDialogs Dialogs { get; } = new();
         public ListLogger<SoundboardStreamMixer> MixerLog { get; } = new();
         public HotkeyRegistry Hotkeys { get; }
         public SoundboardVolumeService Volumes { get; }
@@ -206,7 +203,7 @@ public sealed class SoundboardTests
 
         /// <summary>The mixer took the clip into the live voice: its decode is Windows-only and fails here.</summary>
         public Task MixerTriedAsync(string clipId) =>
-            Eventually(() => MixerLog.Messages.Contains($"Failed to decode soundboard clip {clipId}"));
+            Eventually(() => MixerLog.Entries.Any(entry => entry.Message == $"Failed to decode soundboard clip {clipId}"));
 
         public void Dispose()
         {
@@ -243,87 +240,5 @@ public sealed class SoundboardTests
         }
 
         public void End(string clipId) => PlaybackEnded?.Invoke(this, new SoundboardPlaybackEnded(clipId));
-    }
-
-    /// <summary>Stands in for the keyboard hook: presses are raised directly, captures answered from a queue.</summary>
-    private sealed class FakeKeyboard : IGlobalHotkeyService
-    {
-        public Queue<HotkeyDefinition> Captures { get; } = new();
-
-        public event EventHandler<HotkeyDefinition>? Pressed;
-
-        public void Start() { }
-
-        public void Stop() { }
-
-        public Task<HotkeyDefinition> CaptureNextAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(Captures.Dequeue());
-
-        public void Press(HotkeyDefinition hotkey) => Pressed?.Invoke(this, hotkey);
-    }
-
-    /// <summary>The test thread is the UI thread; posted work waits until the test runs it.</summary>
-    private sealed class QueuedDispatcher : IUiDispatcher
-    {
-        private readonly ConcurrentQueue<Action> _pending = new();
-
-        public bool HasThreadAccess => true;
-
-        public void Post(Action action) => _pending.Enqueue(action);
-
-        public Task PostAsync(Func<Task> action) => action();
-
-        public Task<T> PostAsync<T>(Func<Task<T>> action) => action();
-
-        public void RunPending()
-        {
-            while (_pending.TryDequeue(out var action))
-            {
-                action();
-            }
-        }
-    }
-
-    /// <summary>Answers every prompt with its primary button.</summary>
-    private sealed class OverridingDialogs : IDialogService
-    {
-        public List<string> Asked { get; } = [];
-
-        public void Attach(XamlRoot xamlRoot) { }
-
-        public Task<DialogOutcome> ShowAsync(DialogRequest request, CancellationToken cancellationToken = default)
-        {
-            Asked.Add(request.Message);
-            return Task.FromResult(new DialogOutcome(DialogResult.Primary, false));
-        }
-
-        public Task<bool> ConfirmAsync(string message, string? title = null, CancellationToken cancellationToken = default) =>
-            Task.FromResult(true);
-
-        public Task AlertAsync(string message, string? title = null, CancellationToken cancellationToken = default) =>
-            Task.CompletedTask;
-    }
-
-    private sealed class MemorySettings : ISettingsStore
-    {
-        private readonly Dictionary<string, object?> _values = new();
-
-        public object ReadValue(string key) => _values.GetValueOrDefault(key)!;
-
-        public void SaveValue(string key, object? value) => _values[key] = value;
-
-        public void RemoveKey(string key) => _values.Remove(key);
-    }
-
-    private sealed class ListLogger<T> : ILogger<T>
-    {
-        public ConcurrentQueue<string> Messages { get; } = new();
-
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-
-        public bool IsEnabled(LogLevel logLevel) => true;
-
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
-            Func<TState, Exception?, string> formatter) => Messages.Enqueue(formatter(state, exception));
     }
 }

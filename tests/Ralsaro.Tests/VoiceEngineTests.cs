@@ -156,7 +156,7 @@ public sealed class VoiceEngineTests
     [Fact]
     public void Diagnostics_ReportsTimingAndDropsOfRecordedConversions()
     {
-        ListLogger logger = new();
+        ListLogger<VoicePipelineDiagnostics> logger = new();
         VoicePipelineDiagnostics diagnostics = new(logger);
         EngineStreamGeometry geometry = EngineStreamGeometry.For(VoiceLatencyMode.HighQuality);
 
@@ -198,7 +198,7 @@ public sealed class VoiceEngineTests
             new SilentDetector(),
             store ?? new FakeModelStore(Path.Combine(Path.GetTempPath(), "none.model")),
             devices ?? new FakeAudioDevices(),
-            new FakeDeviceWatcher(),
+            new FakeAudioDevices(),
             mixer ?? new FakeSoundboardMixer(0, 0f));
 
     private static float[] Tone(int rate, double hz, float amplitude, int samples)
@@ -265,34 +265,6 @@ public sealed class VoiceEngineTests
         public void StopAll() => throw new NotSupportedException();
     }
 
-    private sealed class FakeAudioDevices : IAudioDeviceService
-    {
-        public MicrophoneDevice? VirtualMicrophone { get; set; }
-
-        public MicrophoneDevice FindVirtualMicrophone() => VirtualMicrophone!;
-
-        public Task<IReadOnlyList<MicrophoneDevice>> GetMicrophonesAsync(CancellationToken cancellationToken)
-            => throw new NotSupportedException();
-
-        public Task<DefaultMicrophoneResolution> GetDefaultMicrophoneAsync(CancellationToken cancellationToken)
-            => throw new NotSupportedException();
-    }
-
-    private sealed class FakeDeviceWatcher : IAudioDeviceWatcher
-    {
-        public event EventHandler? InputDevicesChanged { add { } remove { } }
-
-        public event EventHandler? DefaultRenderDeviceChanged { add { } remove { } }
-
-        public void Start()
-        {
-        }
-
-        public void Stop()
-        {
-        }
-    }
-
     private sealed class FakeModelStore(string path) : IVoiceModelStoreService
     {
         public List<string> Resolved { get; } = [];
@@ -327,17 +299,5 @@ public sealed class VoiceEngineTests
             speechFrames = 0;
             return false;
         }
-    }
-
-    private sealed class ListLogger : ILogger
-    {
-        public List<(LogLevel Level, string Message)> Entries { get; } = [];
-
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-
-        public bool IsEnabled(LogLevel logLevel) => true;
-
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-            => Entries.Add((logLevel, formatter(state, exception)));
     }
 }

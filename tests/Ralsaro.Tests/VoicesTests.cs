@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.UI.Xaml.Navigation;
 using Ralsaro.Models;
@@ -18,7 +17,8 @@ public sealed class VoicesTests : IDisposable
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
-    private readonly ModelServer _server = new();
+    private readonly Dictionary<string, byte[]> _files = [];
+    private readonly LocalServer _server;
     private readonly MemorySettings _settings = new();
     private readonly HttpClient _http = new(new HttpClientHandler { UseProxy = false });
     private readonly DownloadManagerService _downloads;
@@ -27,6 +27,19 @@ public sealed class VoicesTests : IDisposable
 
     public VoicesTests()
     {
+        // Serves _files by name under /models/; anything else is a 404.
+        _server = new LocalServer(async context =>
+        {
+            if (_files.TryGetValue(Path.GetFileName(context.Request.Url!.AbsolutePath), out byte[]? content))
+            {
+                context.Response.ContentLength64 = content.Length;
+                await context.Response.OutputStream.WriteAsync(content);
+            }
+            else
+            {
+                context.Response.StatusCode = (int)HttpStatusCode.NotFound;
+            }
+        }, "/models/");
         _settings.SaveValue(VoiceModelStoreService.ServerAddressKey, _server.Address);
         _downloads = new DownloadManagerService(
             new FileDownloadService(_http, NullLogger<FileDownloadService>.Instance),
@@ -76,8 +89,8 @@ public sealed class VoicesTests : IDisposable
             .GetVoicesAsync(CancellationToken.None);
         VoiceProfile good = OwnModel(voices.Single(voice => voice.DisplayName == "Aria"));
         VoiceProfile damaged = OwnModel(voices.Single(voice => voice.DisplayName == "Milo"));
-        _server.Files["aria.model"] = PackedModel();
-        _server.Files["milo.model"] = new byte[32];
+        _files["aria.model"] = PackedModel();
+        _files["milo.model"] = new byte[32];
 
         Assert.Equal(VoiceModelState.Installed, (await DownloadAsync(good)).State);
         Assert.Equal(VoiceModelState.Failed, (await DownloadAsync(damaged)).State);
@@ -85,7 +98,7 @@ public sealed class VoicesTests : IDisposable
         Assert.Equal((VoiceModelState.Failed, false), (_store.GetStatus(damaged.ModelId).State, _store.IsInstalled(damaged.ModelId)));
 
         // Retry once the server has a good copy.
-        _server.Files["milo.model"] = PackedModel();
+        _files["milo.model"] = PackedModel();
         Assert.Equal(VoiceModelState.Installed, (await DownloadAsync(damaged)).State);
 
         List<VoiceModelStatus> published = [];
@@ -101,9 +114,9 @@ public sealed class VoicesTests : IDisposable
     [Fact]
     public async Task VoicesPage_FiltersTheCatalogBySearchTextAndCategory()
     {
-        InlineDispatcher dispatcher = new();
-        NoAudioDevices devices = new();
-        NoGlobalHotkeys globalHotkeys = new();
+        TestDispatcher dispatcher = new();
+        FakeAudioDevices devices = new();
+        FakeKeyboard globalHotkeys = new();
         using WebRtcVoiceActivityDetector detector = new();
         using VoiceEngineHost engine = new(
             NullLogger<VoiceEngineHost>.Instance,
@@ -200,101 +213,6 @@ public sealed class VoicesTests : IDisposable
         return model;
     }
 
-    /// <summary>Serves <see cref="Files"/> by name under /models/ on 127.0.0.1; anything else is a 404.</summary>
-    private sealed class ModelServer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public ModelServer()
-        {
-            TcpListener probe = new(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Address = $"http://127.0.0.1:{port}/models/";
-            _listener.Prefixes.Add(Address);
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        public string Address { get; }
-
-        public Dictionary<string, byte[]> Files { get; } = [];
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception) when (!_listener.IsListening)
-                {
-                    return;
-                }
-
-                using HttpListenerResponse response = context.Response;
-                if (Files.TryGetValue(Path.GetFileName(context.Request.Url!.AbsolutePath), out byte[]? content))
-                {
-                    response.ContentLength64 = content.Length;
-                    await response.OutputStream.WriteAsync(content);
-                }
-                else
-                {
-                    response.StatusCode = (int)HttpStatusCode.NotFound;
-                }
-            }
-        }
-
-        public void Dispose() => _listener.Close();
-    }
-
-    private sealed class MemorySettings : ISettingsStore
-    {
-        private readonly Dictionary<string, object?> _values = [];
-
-        public object ReadValue(string key) => _values.GetValueOrDefault(key)!;
-
-        public void SaveValue(string key, object? value) => _values[key] = value;
-
-        public void RemoveKey(string key) => _values.Remove(key);
-    }
-
-    /// <summary>Runs posted work at once, as the UI thread would run it later.</summary>
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public bool HasThreadAccess => true;
-
-        public void Post(Action action) => action();
-
-        public Task PostAsync(Func<Task> action) => action();
-
-        public Task<T> PostAsync<T>(Func<Task<T>> action) => action();
-    }
-
-    /// <summary>A machine with no audio endpoints (WASAPI is Windows-only).</summary>
-    private sealed class NoAudioDevices : IAudioDeviceService, IAudioDeviceWatcher
-    {
-        public event EventHandler? InputDevicesChanged { add { } remove { } }
-
-        public event EventHandler? DefaultRenderDeviceChanged { add { } remove { } }
-
-        public Task<IReadOnlyList<MicrophoneDevice>> GetMicrophonesAsync(CancellationToken cancellationToken) =>
-            Task.FromResult<IReadOnlyList<MicrophoneDevice>>([]);
-
-        public Task<DefaultMicrophoneResolution> GetDefaultMicrophoneAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new DefaultMicrophoneResolution(DefaultMicrophoneStatus.None, null));
-
-        public MicrophoneDevice FindVirtualMicrophone() => null!;
-
-        public void Start() { }
-
-        public void Stop() { }
-    }
-
     /// <summary>The theme without a window (the real one asks the running WinUI application).</summary>
     private sealed class LightTheme : IThemeService
     {
@@ -303,18 +221,5 @@ public sealed class VoicesTests : IDisposable
         public event EventHandler<AppTheme>? ThemeChanged { add { } remove { } }
 
         public void Attach(Microsoft.UI.Xaml.Window window) { }
-    }
-
-    /// <summary>No keyboard hook (it is Win32-only).</summary>
-    private sealed class NoGlobalHotkeys : IGlobalHotkeyService
-    {
-        public event EventHandler<HotkeyDefinition>? Pressed { add { } remove { } }
-
-        public void Start() { }
-
-        public void Stop() { }
-
-        public Task<HotkeyDefinition> CaptureNextAsync(CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
     }
 }
