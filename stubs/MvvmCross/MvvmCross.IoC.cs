@@ -23,6 +23,9 @@ namespace MvvmCross.IoC
 
         bool TryResolve<T>([NotNullWhen(true)] out T? resolved) where T : class;
 
+        /// <summary>Whether <paramref name="type"/> is registered, without constructing it.</summary>
+        bool CanResolve(Type type);
+
         /// <summary>The singleton registered for <typeparamref name="T"/>; throws when there is none.</summary>
         T GetSingleton<T>() where T : class;
 
@@ -114,7 +117,7 @@ namespace MvvmCross.IoC
                 _registrations[type] = registration;
         }
 
-        private bool CanResolve(Type type)
+        public bool CanResolve(Type type)
         {
             lock (_lock)
                 return _registrations.ContainsKey(type)
