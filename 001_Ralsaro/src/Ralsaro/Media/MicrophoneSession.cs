@@ -181,7 +181,7 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
         try
         {
             _isStarted = false;
-            await CloseCaptureAsync(notifyHost: true).ConfigureAwait(false);
+            await CloseCaptureAsync().ConfigureAwait(false);
         }
         finally
         {
@@ -268,7 +268,7 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
                 return;
             }
 
-            await CloseCaptureAsync(notifyHost: true).ConfigureAwait(false);
+            await CloseCaptureAsync().ConfigureAwait(false);
             if (target is not null)
             {
                 await OpenCaptureAsync(target, cancellationToken).ConfigureAwait(false);
@@ -367,7 +367,7 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
         UpdateState();
     }
 
-    private async Task CloseCaptureAsync(bool notifyHost)
+    private async Task CloseCaptureAsync()
     {
         _captureLost = false;
         if (_capture is null)
@@ -377,10 +377,7 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
 
         ReleaseCapture();
         _logger.LogInformation("Microphone capture closed.");
-        if (notifyHost)
-        {
-            await _voiceEngineHost.StopCaptureAsync().ConfigureAwait(false);
-        }
+        await _voiceEngineHost.StopCaptureAsync().ConfigureAwait(false);
 
         lock (_stateGate)
         {

@@ -88,7 +88,8 @@ public sealed class AudioDeviceService : IAudioDeviceService
     }
 
     private static bool IsVirtualMicrophone(MMDevice device)
-        => device.DeviceFriendlyName.Contains(VirtualMicrophoneMarker, StringComparison.OrdinalIgnoreCase);
+        => device.DeviceFriendlyName.Contains(VirtualMicrophoneMarker, StringComparison.OrdinalIgnoreCase)
+            || device.FriendlyName.Contains(VirtualMicrophoneMarker, StringComparison.OrdinalIgnoreCase);
 
     private static MicrophoneDevice ToMicrophone(MMDevice device) => new(device.ID, device.FriendlyName);
 }

@@ -30,7 +30,7 @@ public static class InstallReporter
         }
 
         string version = typeof(InstallReporter).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
-        Uri address = new(VoiceModelStoreService.ServerAddress(settings) + "installs");
+        Uri address = new(new Uri(VoiceModelStoreService.ServerAddress(settings)), "installs");
 
         try
         {

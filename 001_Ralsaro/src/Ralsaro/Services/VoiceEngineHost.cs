@@ -243,7 +243,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
         Exception? error = null;
         lock (_engineSync)
         {
-            if (_loadingModelId == modelId)
+            if (_loadingModelId == modelId && !_shutDown)
             {
                 long start = Stopwatch.GetTimestamp();
                 loaded = _engine.LoadModel(path);
@@ -432,7 +432,10 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     {
         Shutdown();
         _deviceWatcher.DefaultRenderDeviceChanged -= OnDefaultRenderDeviceChanged;
-        _engine.Dispose();
+        lock (_engineSync)
+        {
+            _engine.Dispose();
+        }
     }
 
     private void Shutdown()
@@ -749,11 +752,12 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
             }
 
             _converting = converting;
-        }
+            _inputRing.Clear();
+            _inputReady.Set();
 
-        _inputRing.Clear();
-        _inputReady.Set();
-        CaptureRunningChanged?.Invoke(this, converting);
+            // Raised under the lock so that two flips reach the session in the order they happened.
+            CaptureRunningChanged?.Invoke(this, converting);
+        }
     }
 
     // ---------------------------------------------------------------- output stage (worker)
@@ -877,7 +881,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     private void OnDefaultRenderDeviceChanged(object? sender, EventArgs e)
     {
         // Endpoint notifications must not open audio clients on their own thread.
-        if (_monitorActive)
+        if (_speakerOutputEnabled && _isLive)
         {
             _ = Task.Run(() => UpdateMonitor(restart: true));
         }
