@@ -1211,55 +1211,14 @@ public class MainViewModel : ViewModelBase
         try
         {
             var target = VoiceTarget(voice.Id);
-            HotkeyDefinition candidate;
+            var captured = await HotkeyCapture.NextAsync(
+                    _globalHotkeyService, _hotkeyRegistry, _dialogService, target, "voice",
+                    DescribeTarget, message => voice.CaptureMessage = message, capture.Token)
+                .ConfigureAwait(true);
 
-            while (true)
+            if (captured is not { } candidate)
             {
-                candidate = await _globalHotkeyService
-                    .CaptureNextAsync(capture.Token)
-                    .ConfigureAwait(true);
-
-                if (HotkeyPolicy.IsCancel(candidate))
-                {
-                    return;
-                }
-
-                var rejection = HotkeyPolicy.Validate(candidate);
-                if (rejection != HotkeyRejection.None)
-                {
-                    voice.CaptureMessage = HotkeyCaptureMessages.For(rejection, candidate);
-                    continue;
-                }
-
-                voice.CaptureMessage = null;
-
-                var owner = _hotkeyRegistry.FindOwner(candidate);
-                if (owner is not null && !owner.Equals(target))
-                {
-                    var decision = await _dialogService.ShowAsync(new DialogRequest(
-                            $"\"{candidate.ToDisplayString()}\" is already assigned to " +
-                            $"\"{DescribeTarget(owner.Value)}\". Override it for this voice?",
-                            "Hotkey in use",
-                            DialogButtons.YesNoCancel,
-                            DialogSeverity.Warning,
-                            PrimaryText: "Override",
-                            SecondaryText: "Press another key",
-                            CancelText: "Cancel"),
-                        capture.Token)
-                        .ConfigureAwait(true);
-
-                    if (decision.Result == DialogResult.Secondary)
-                    {
-                        continue;
-                    }
-
-                    if (decision.Result != DialogResult.Primary)
-                    {
-                        return;
-                    }
-                }
-
-                break;
+                return;
             }
 
             // The user may have selected a different voice while the dialog was open.

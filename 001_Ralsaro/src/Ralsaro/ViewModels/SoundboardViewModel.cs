@@ -317,55 +317,14 @@ public class SoundboardViewModel : ViewModelBase
         try
         {
             var target = ClipTarget(clip.Id);
-            HotkeyDefinition candidate;
+            var captured = await HotkeyCapture.NextAsync(
+                    _globalHotkeyService, _hotkeyRegistry, _dialogService, target, "sound",
+                    DescribeTarget, message => clip.CaptureMessage = message, capture.Token)
+                .ConfigureAwait(true);
 
-            while (true)
+            if (captured is not { } candidate)
             {
-                candidate = await _globalHotkeyService
-                    .CaptureNextAsync(capture.Token)
-                    .ConfigureAwait(true);
-
-                if (HotkeyPolicy.IsCancel(candidate))
-                {
-                    return;
-                }
-
-                var rejection = HotkeyPolicy.Validate(candidate);
-                if (rejection != HotkeyRejection.None)
-                {
-                    clip.CaptureMessage = HotkeyCaptureMessages.For(rejection, candidate);
-                    continue;
-                }
-
-                clip.CaptureMessage = null;
-
-                var owner = _hotkeyRegistry.FindOwner(candidate);
-                if (owner is not null && !owner.Equals(target))
-                {
-                    var decision = await _dialogService.ShowAsync(new DialogRequest(
-                            $"\"{candidate.ToDisplayString()}\" is already assigned to " +
-                            $"\"{DescribeTarget(owner.Value)}\". Override it for this sound?",
-                            "Hotkey in use",
-                            DialogButtons.YesNoCancel,
-                            DialogSeverity.Warning,
-                            PrimaryText: "Override",
-                            SecondaryText: "Press another key",
-                            CancelText: "Cancel"),
-                        capture.Token)
-                        .ConfigureAwait(true);
-
-                    if (decision.Result == DialogResult.Secondary)
-                    {
-                        continue;
-                    }
-
-                    if (decision.Result != DialogResult.Primary)
-                    {
-                        return;
-                    }
-                }
-
-                break;
+                return;
             }
 
             // Another capture may have superseded this one while the dialog was open.
