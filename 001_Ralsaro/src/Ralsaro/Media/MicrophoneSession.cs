@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using Ralsaro.Helpers;
 using Ralsaro.Models;
 
 namespace Ralsaro.Services;
@@ -446,17 +447,13 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
         }
 
         _lastLevelsTicks = now;
-        double level = ToMeterLevel(_heldPeak);
+        double level = MeterScale.FromPeak(_heldPeak);
         _heldPeak = 0f;
         if (State == AudioLevelSourceState.MicOnly)
         {
             LevelsChanged?.Invoke(this, new AudioLevels(level, 0));
         }
     }
-
-    /// <summary>A peak on the 0..100 meter scale of <c>Helpers/MeterScale.cs</c>: <c>dB = 0.6·level − 60</c>.</summary>
-    private static double ToMeterLevel(float peak)
-        => peak <= 0f ? 0.0 : Math.Clamp((20.0 * Math.Log10(peak) + 60.0) / 0.6, 0.0, 100.0);
 
     /// <summary>A capture that ends by itself (the device was unplugged or reset) is opened again if it can be.</summary>
     private void Capture_RecordingStopped(object? sender, StoppedEventArgs e)

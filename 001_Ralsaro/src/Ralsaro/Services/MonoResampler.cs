@@ -25,12 +25,12 @@ internal sealed class MonoResampler
         _wdl.Reset(0);
     }
 
-    public int Process(float[] src, int count, float[] dst)
+    public int Process(ReadOnlySpan<float> src, int count, float[] dst)
     {
         int available = _wdl.ResamplePrepare(count, 1, out Span<float> resampleBuffer);
 
         int fed = Math.Min(count, Math.Min(available, resampleBuffer.Length));
-        src.AsSpan(0, fed).CopyTo(resampleBuffer);
+        src[..fed].CopyTo(resampleBuffer);
         return _wdl.ResampleOut(dst, fed, dst.Length, 1);
     }
 }

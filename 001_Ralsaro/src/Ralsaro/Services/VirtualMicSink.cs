@@ -48,7 +48,9 @@ public sealed partial class VirtualMicSink : IDisposable
     private unsafe byte* _ring;
     private bool _pointerAcquired;
 
-    private int _cushionMs = 60;
+    internal const int DefaultCushionMs = 60;
+
+    private int _cushionMs = DefaultCushionMs;
 
     public VirtualMicSink(int expectedSampleRate)
     {

@@ -4,6 +4,7 @@ using BeatriceSharp;
 using Microsoft.Extensions.Logging;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using Ralsaro.Helpers;
 using Ralsaro.Models;
 
 namespace Ralsaro.Services;
@@ -25,9 +26,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
 {
     /// <summary>The rate the V3T driver streams; the sink refuses a section that announces another.</summary>
     private const int VirtualMicSampleRate = 48000;
-
-    /// <summary>The sink's own default cushion, kept on top of the largest burst the worker writes at once.</summary>
-    private const int VirtualMicCushionMs = 60;
 
     /// <summary>The bypass path has no model window to fill, so it runs on short blocks: 20 ms at 16 kHz.</summary>
     private const int BypassBlockSamples = 320;
@@ -58,7 +56,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     private readonly AutoResetEvent _inputReady = new(false);
     private readonly MonoResampler _inputResampler = new();
     private int _inputRate;
-    private float[] _captureSource = [];
     private float[] _capture16k = [];
     private short[] _capturePcm = [];
 
@@ -101,14 +98,12 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     private readonly MonoResampler _sinkResampler = new();
     private float[] _sinkFloat = [];
     private short[] _sinkPcm = [];
-    private volatile bool _isLive;
 
     // Speaker monitor, under _monitorSync. The ring holds 24 kHz int16, as the output drop counter assumes.
     private readonly PcmRing _monitorRing = new(BeatriceEngine.OutputRate);
     private short[] _monitorPcm = [];
     private WasapiPlayer? _monitor;
     private MMDevice? _monitorDevice;
-    private volatile bool _monitorActive;
     private volatile bool _speakerOutputEnabled;
 
     public VoiceEngineHost(
@@ -172,7 +167,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
         }
     }
 
-    public bool IsLive => _isLive;
+    public bool IsLive => Volatile.Read(ref _sink) is not null;
 
     public Task InitializeAsync(CancellationToken cancellationToken)
     {
@@ -400,7 +395,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
             sink.CushionMilliseconds = SinkCushionMs(Volatile.Read(ref _geometry));
             _sinkResampler.Reset(BeatriceEngine.OutputRate, VirtualMicSampleRate);
             _sink = sink;
-            _isLive = true;
         }
 
         _logger.LogInformation("Live on the virtual microphone at {Rate} Hz.", VirtualMicSampleRate);
@@ -416,7 +410,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
             wasLive = _sink is not null;
             _sink?.Dispose();
             _sink = null;
-            _isLive = false;
         }
 
         UpdateMonitor(restart: false);
@@ -488,13 +481,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
         }
 
         int count = mono.Length;
-        if (_captureSource.Length < count)
-        {
-            _captureSource = new float[count];
-        }
-
-        mono.CopyTo(_captureSource);
-
         int capacity = (sampleRate > 0 ? (int)((long)count * BeatriceEngine.InputRate / sampleRate) : count) + 64;
         if (_capture16k.Length < capacity)
         {
@@ -502,7 +488,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
             _capturePcm = new short[capacity];
         }
 
-        int produced = _inputResampler.Process(_captureSource, count, _capture16k);
+        int produced = _inputResampler.Process(mono, count, _capture16k);
         for (int i = 0; i < produced; i++)
         {
             _capturePcm[i] = ToPcm16(_capture16k[i]);
@@ -832,7 +818,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
 
     private void WriteToMonitor(float[] block, int count)
     {
-        if (!_monitorActive)
+        if (Volatile.Read(ref _monitor) is null)
         {
             return;
         }
@@ -868,8 +854,8 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
 
         _lastLevelsTicks = now;
         AudioLevels levels = new(
-            ToMeterLevel(_heldInputPeak),
-            ToMeterLevel(_heldOutputPeak),
+            MeterScale.FromPeak(_heldInputPeak),
+            MeterScale.FromPeak(_heldOutputPeak),
             _bypass ? null : _engine.AverageSourcePitchHz);
         _heldInputPeak = 0f;
         _heldOutputPeak = 0f;
@@ -881,7 +867,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     private void OnDefaultRenderDeviceChanged(object? sender, EventArgs e)
     {
         // Endpoint notifications must not open audio clients on their own thread.
-        if (_speakerOutputEnabled && _isLive)
+        if (_speakerOutputEnabled && IsLive)
         {
             _ = Task.Run(() => UpdateMonitor(restart: true));
         }
@@ -892,7 +878,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     {
         lock (_monitorSync)
         {
-            bool wanted = _speakerOutputEnabled && _isLive;
+            bool wanted = _speakerOutputEnabled && IsLive;
             if (_monitor is not null && (!wanted || restart))
             {
                 StopMonitorLocked();
@@ -929,7 +915,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
 
             _monitor = player;
             _monitorDevice = device;
-            _monitorActive = true;
             _logger.LogInformation("Speaker monitor started on {Device}.", device.FriendlyName);
         }
         catch (Exception ex)
@@ -942,10 +927,11 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
 
     private void StopMonitorLocked()
     {
-        _monitorActive = false;
+        var monitor = _monitor;
+        _monitor = null;
         try
         {
-            _monitor?.Dispose();
+            monitor?.Dispose();
         }
         catch (Exception ex)
         {
@@ -953,7 +939,6 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
         }
 
         _monitorDevice?.Dispose();
-        _monitor = null;
         _monitorDevice = null;
         _monitorRing.Clear();
     }
@@ -987,7 +972,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
     /// so the sink's cap on queued audio must hold that much on top of its own cushion.
     /// </summary>
     private static int SinkCushionMs(EngineStreamGeometry geometry)
-        => 2 * geometry.ChunkMs + VirtualMicCushionMs;
+        => 2 * geometry.ChunkMs + VirtualMicSink.DefaultCushionMs;
 
     private static short ToPcm16(float sample)
         => (short)Math.Clamp(MathF.Round(sample * 32768f), short.MinValue, short.MaxValue);
@@ -1001,17 +986,5 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
         }
 
         return peak / 32768f;
-    }
-
-    /// <summary>A peak as a 0..100 meter level: 0 dBFS is 100 and -60 dBFS is 0 (<c>dB = 0.6·level − 60</c>).</summary>
-    private static double ToMeterLevel(float peak)
-    {
-        if (peak <= 0f)
-        {
-            return 0.0;
-        }
-
-        double db = 20.0 * Math.Log10(peak);
-        return Math.Clamp((db + 60.0) / 0.6, 0.0, 100.0);
     }
 }
