@@ -96,18 +96,8 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
 
         string path = DownloadedModelPath(modelId);
 
-        if (!File.Exists(path))
+        if (!File.Exists(path) || !TryDelete(path))
             return false;
-
-        try
-        {
-            File.Delete(path);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            _logger.LogWarning(ex, "Could not remove the voice model at {Path}.", path);
-            return false;
-        }
 
         Publish(new VoiceModelStatus(modelId, VoiceModelState.NotInstalled));
         return true;
@@ -287,15 +277,17 @@ public sealed class VoiceModelStoreService : IVoiceModelStoreService, IDisposabl
         StatusChanged?.Invoke(this, status);
     }
 
-    private void TryDelete(string path)
+    private bool TryDelete(string path)
     {
         try
         {
             File.Delete(path);
+            return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            _logger.LogWarning(ex, "Could not delete the damaged voice model at {Path}.", path);
+            _logger.LogWarning(ex, "Could not delete the voice model at {Path}.", path);
+            return false;
         }
     }
 
