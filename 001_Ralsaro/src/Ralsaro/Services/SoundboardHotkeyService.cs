@@ -15,6 +15,9 @@ public sealed class SoundboardHotkeyService : ISoundboardHotkeyService
     private readonly ISoundboardPlaybackService _playbackService;
     private readonly ISoundboardStreamMixer _streamMixer;
     private readonly ILogger<SoundboardHotkeyService> _logger;
+
+    /// <summary>The bundled catalog, read on the first press; it does not change while the app runs.</summary>
+    private IReadOnlyList<SoundboardClip>? _clips;
     private bool _isStarted;
 
     public SoundboardHotkeyService(
@@ -81,7 +84,7 @@ public sealed class SoundboardHotkeyService : ISoundboardHotkeyService
     {
         try
         {
-            var clips = await _catalogService.GetClipsAsync(CancellationToken.None).ConfigureAwait(false);
+            var clips = _clips ??= await _catalogService.GetClipsAsync(CancellationToken.None).ConfigureAwait(false);
             var clip = clips.FirstOrDefault(c => c.Id == clipId);
             if (clip is not null)
             {
