@@ -70,7 +70,6 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
     private MicrophoneDevice? _activeDevice;
     private InputFallbackState _fallbackState = InputFallbackState.Normal;
     private AudioLevelSourceState _state = AudioLevelSourceState.Idle;
-    private bool _isCapturing;
     private bool _isEngineConverting;
 
     public MicrophoneSessionService(
@@ -359,11 +358,6 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
             device.DisplayName,
             _captureSampleRate,
             _captureChannels);
-        lock (_stateGate)
-        {
-            _isCapturing = true;
-        }
-
         SetActiveDevice(device);
         UpdateState();
     }
@@ -379,11 +373,6 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
         ReleaseCapture();
         _logger.LogInformation("Microphone capture closed.");
         await _voiceEngineHost.StopCaptureAsync().ConfigureAwait(false);
-
-        lock (_stateGate)
-        {
-            _isCapturing = false;
-        }
 
         SetActiveDevice(null);
         UpdateState();
@@ -499,7 +488,7 @@ public sealed class MicrophoneSessionService : IMicrophoneSessionService, IDispo
         AudioLevelSourceState state;
         lock (_stateGate)
         {
-            state = !_isCapturing
+            state = _activeDevice is null
                 ? AudioLevelSourceState.Idle
                 : _isEngineConverting ? AudioLevelSourceState.Engine : AudioLevelSourceState.MicOnly;
             if (_state == state)
