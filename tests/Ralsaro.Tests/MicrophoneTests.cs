@@ -71,7 +71,7 @@ public sealed class MicrophoneTests
         Assert.Equal([Webcam, Headset, Webcam], host.Started);
 
         // The capture never opened here, so the host was stopped again each time and the session is idle.
-        await WaitUntilAsync(() => host.Stops == 3);
+        await Wait.UntilAsync(() => host.Stops == 3);
         Assert.Null(session.ActiveDevice);
         Assert.Equal(AudioLevelSourceState.Idle, session.State);
         Assert.Equal(InputFallbackState.Normal, session.FallbackState);
@@ -116,11 +116,11 @@ public sealed class MicrophoneTests
         // Following the default when Windows has no microphone.
         devices.Default = new(DefaultMicrophoneStatus.None, null);
         selection.SelectedMicrophone = null;
-        await WaitUntilAsync(() => fallbacks.Count == 3);
+        await Wait.UntilAsync(() => fallbacks.Count == 3);
 
         // Without access there is nothing to capture, and no microphone fallback to report.
         permission.Deny();
-        await WaitUntilAsync(() => fallbacks.Count == 4);
+        await Wait.UntilAsync(() => fallbacks.Count == 4);
         Assert.Equal(
             [
                 new InputFallbackState(InputFallbackKind.PreferredDisconnected, Headset.DisplayName),
@@ -185,16 +185,6 @@ public sealed class MicrophoneTests
             gain,
             permission,
             host);
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 500 && !condition(); i++)
-        {
-            await Task.Delay(10);
-        }
-
-        Assert.True(condition());
-    }
 
     /// <summary>Windows' microphone privacy switch, turned by the test.</summary>
     private sealed class FakePermission : IMicrophonePermissionService
@@ -262,7 +252,7 @@ public sealed class MicrophoneTests
             return Task.CompletedTask;
         }
 
-        public Task WaitForStartsAsync(int count) => WaitUntilAsync(() => Started.Count >= count);
+        public Task WaitForStartsAsync(int count) => Wait.UntilAsync(() => Started.Count >= count);
 
         public Task InitializeAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 

@@ -146,7 +146,7 @@ public sealed class SoundboardTests
         board.Keyboard.Press(CtrlF1);
 
         await board.MixerTriedAsync("airhorn");
-        await Eventually(() => !board.Playback.Played.IsEmpty);
+        await Wait.UntilAsync(() => !board.Playback.Played.IsEmpty);
         Assert.Equal(["airhorn"], board.Playback.Played);
         Assert.True(Clip(page, "airhorn").IsPlaying);
         Assert.False(Clip(page, "bell").IsPlaying);
@@ -159,16 +159,6 @@ public sealed class SoundboardTests
         page.AvailableClips.Single(clip => clip.Id == id);
 
     private static string[] Ids(IEnumerable<SoundboardClipViewModel> clips) => clips.Select(clip => clip.Id).ToArray();
-
-    private static async Task Eventually(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
-            await Task.Delay(10);
-        }
-    }
 
     /// <summary>The soundboard's real parts over one settings store, with the stand-ins.</summary>
     private sealed class Board : IDisposable
@@ -203,7 +193,7 @@ public sealed class SoundboardTests
 
         /// <summary>The mixer took the clip into the live voice: its decode is Windows-only and fails here.</summary>
         public Task MixerTriedAsync(string clipId) =>
-            Eventually(() => MixerLog.Entries.Any(entry => entry.Message == $"Failed to decode soundboard clip {clipId}"));
+            Wait.UntilAsync(() => MixerLog.Entries.Any(entry => entry.Message == $"Failed to decode soundboard clip {clipId}"));
 
         public void Dispose()
         {

@@ -8,6 +8,7 @@ using Ralsaro.Models;
 using Ralsaro.Services;
 using XWinUI.Controls;
 using XWinUI.Services;
+using Xunit;
 
 namespace Ralsaro.Tests;
 
@@ -30,15 +31,7 @@ internal sealed class MemorySettings : ISettingsStore
         MemorySettings reloaded = new();
         foreach (var (key, element) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(_values))!)
         {
-            reloaded._values[key] = element.ValueKind switch
-            {
-                JsonValueKind.String => element.GetString(),
-                JsonValueKind.True => true,
-                JsonValueKind.False => false,
-                JsonValueKind.Number => element.TryGetInt64(out long whole) ? (object)whole : element.GetDouble(),
-                JsonValueKind.Null => null,
-                _ => element.GetRawText(),
-            };
+            reloaded._values[key] = SettingsStore.ToClrValue(element);
         }
 
         return reloaded;
@@ -147,6 +140,20 @@ internal sealed class AnsweringDialogs : IDialogService
 
     public Task AlertAsync(string message, string? title = null, CancellationToken cancellationToken = default) =>
         ShowAsync(new DialogRequest(message, title, DialogButtons.Ok), cancellationToken);
+}
+
+internal static class Wait
+{
+    /// <summary>Polls until <paramref name="condition"/> holds, for at most ten seconds.</summary>
+    public static async Task UntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
+            await Task.Delay(10);
+        }
+    }
 }
 
 internal sealed class ListLogger<T> : ILogger<T>

@@ -145,12 +145,7 @@ public sealed class VoicesTests : IDisposable
 
         // As the page's OnNavigatedTo does; loading the catalog ends by selecting the "Real voice" card.
         page.OnNavigatedTo(NavigationMode.New, null);
-        DateTime deadline = DateTime.UtcNow + Timeout;
-        while (page.SelectedVoice is null)
-        {
-            Assert.True(DateTime.UtcNow < deadline, "the catalog did not load");
-            await Task.Delay(20);
-        }
+        await Wait.UntilAsync(() => page.SelectedVoice is not null);
 
         string[] Visible() => page.FilteredVoices.Select(voice => voice.DisplayName).ToArray();
         Assert.Equal(["All", "Everyday", "Characters"], page.VoiceCategories.Select(category => category.DisplayName));

@@ -130,7 +130,7 @@ public sealed class SettingsStore : ISettingsStore
         }
     }
 
-    private static object? ToClrValue(JsonElement element) => element.ValueKind switch
+    internal static object? ToClrValue(JsonElement element) => element.ValueKind switch
     {
         JsonValueKind.String => element.GetString(),
         JsonValueKind.True => true,
