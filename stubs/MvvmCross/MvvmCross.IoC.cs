@@ -37,16 +37,15 @@ namespace MvvmCross.IoC
         /// <summary>Registers a singleton built by <paramref name="theConstructor"/> on its first resolve.</summary>
         void RegisterSingleton<TInterface>(Func<TInterface> theConstructor) where TInterface : class;
 
-        /// <summary>Each resolve of <paramref name="tFrom"/> constructs <paramref name="tTo"/>; both may be open generics.</summary>
+        /// <summary>Each resolve of a closed <paramref name="tFrom"/> constructs the matching <paramref name="tTo"/>; both are open generics.</summary>
         void RegisterType(Type tFrom, Type tTo);
     }
 
     public sealed class MvxIoCProvider : IMvxIoCProvider
     {
-        private sealed class Registration(Func<object> create, bool isSingleton)
+        private sealed class Registration(Func<object> create)
         {
             public Func<object> Create { get; } = create;
-            public bool IsSingleton { get; } = isSingleton;
             public object? Instance { get; set; }
         }
 
@@ -73,19 +72,13 @@ namespace MvvmCross.IoC
                 : throw new KeyNotFoundException($"No singleton is registered for {typeof(T).FullName}.");
 
         public void RegisterSingleton<TInterface>(TInterface theObject) where TInterface : class
-            => Register(typeof(TInterface), new Registration(() => theObject, true) { Instance = theObject });
+            => Register(typeof(TInterface), new Registration(() => theObject) { Instance = theObject });
 
         public void RegisterSingleton<TInterface>(Func<TInterface> theConstructor) where TInterface : class
-            => Register(typeof(TInterface), new Registration(theConstructor, true));
+            => Register(typeof(TInterface), new Registration(theConstructor));
 
         public void RegisterType(Type tFrom, Type tTo)
         {
-            if (!tFrom.IsGenericTypeDefinition)
-            {
-                Register(tFrom, new Registration(() => IoCConstruct(tTo), false));
-                return;
-            }
-
             lock (_lock)
                 _openGenericTypes[tFrom] = tTo;
         }
@@ -131,13 +124,6 @@ namespace MvvmCross.IoC
             {
                 if (_registrations.TryGetValue(type, out var registration))
                 {
-                    if (!registration.IsSingleton)
-                    {
-                        if (!singletonOnly)
-                            resolved = registration.Create();
-                        return resolved is not null;
-                    }
-
                     if (registration.Instance is null)
                     {
                         if (!_constructing.Add(type))
