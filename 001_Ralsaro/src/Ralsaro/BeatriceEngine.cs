@@ -437,7 +437,8 @@ namespace BeatriceSharp
             if (flush)
             {
                 int tailStart = _totalReceivedSamples16k - _centerSamples16k;
-                if (tailStart > 0 && !IsRegularStart(tailStart) && tailStart != _lastFlushTailStart16k)
+                // Only when the last regular chunk stopped short of the end; else the tail would repeat output.
+                if (tailStart > 0 && tailStart > _nextStartSample16k - _hopSamples16k && !IsRegularStart(tailStart) && tailStart != _lastFlushTailStart16k)
                 {
                     ProcessOneStart(tailStart);
                     _lastFlushTailStart16k = tailStart;
@@ -929,7 +930,7 @@ namespace BeatriceSharp
                 double num = 0.0;
                 for (int i = 0; i < corrLen; i++)
                 {
-                    float value = yCenter[offset + i];
+                    float value = yCenter[Math.Max(0, lag + i)];
                     nNorm += value * value;
                     num += _alignExistingScratch24k[i] * value;
                 }
