@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using XWinUI.Services;
 using Xunit;
@@ -123,13 +124,15 @@ public sealed class DownloadTests : IDisposable
     public async Task FailedDownload_IsReportedAndRetriedByEnqueueingItAgain()
     {
         var destination = Path.Combine(_root, "files", "model.bin");
-        var request = DownloadRequest.ForUrl(_url, destination, "model");
+        var request = DownloadRequest.ForUrl(new UriBuilder(_url) { UserName = "user", Password = "secret" }.Uri, destination, "model");
         _failWith = HttpStatusCode.NotFound;
+        var log = new ListLogger<FileDownloadService>();
 
-        using var manager = CreateManager();
+        using var manager = CreateManager(log);
         Guid id = default;
         var failed = await WaitFor(manager, s => s.Status == DownloadStatus.Failed, () => id = manager.Enqueue(request));
         Assert.Contains("404", failed.Error);
+        Assert.DoesNotContain(log.Entries, entry => entry.Message.Contains("secret"));
 
         _failWith = null;
         var done = await WaitFor(manager, s => s.Status == DownloadStatus.Completed, () => manager.Enqueue(request));
@@ -137,8 +140,8 @@ public sealed class DownloadTests : IDisposable
         Assert.Equal(_content, await File.ReadAllBytesAsync(destination));
     }
 
-    private DownloadManagerService CreateManager() => new(
-        new FileDownloadService(_http, NullLogger<FileDownloadService>.Instance),
+    private DownloadManagerService CreateManager(ILogger<FileDownloadService>? log = null) => new(
+        new FileDownloadService(_http, log ?? NullLogger<FileDownloadService>.Instance),
         new TempStores(Path.Combine(_root, "store")),
         NullLogger<DownloadManagerService>.Instance);
 

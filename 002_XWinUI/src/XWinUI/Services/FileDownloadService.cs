@@ -194,7 +194,7 @@ public sealed class FileDownloadService(HttpClient httpClient, ILogger<FileDownl
 	/// Redacts userinfo and query (which often carry auth tokens) from a URL before it reaches the
 	/// log; keeping only the host and path is enough to identify the download in a failure trace.
 	/// </summary>
-	private static string Redact(Uri source) => source.GetLeftPart(UriPartial.Path);
+	private static string Redact(Uri source) => source.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped);
 
 	/// <summary>
 	/// Decides what a 416 (Range Not Satisfiable) response means, which is not always "restart from

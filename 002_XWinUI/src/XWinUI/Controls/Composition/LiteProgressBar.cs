@@ -359,6 +359,10 @@ public sealed class LiteProgressBar : Control, IThemeChangeListener
         if (_barVisual == null || _backgroundVisual == null)
         {
             RecreateVisuals();
+            if (IsIndeterminate)
+            {
+                StartIndeterminateAnimation();
+            }
             return;
         }
 
@@ -736,9 +740,9 @@ public sealed class LiteProgressBar : Control, IThemeChangeListener
     private void StartIndeterminateAnimation_Vertical(Compositor compositor, float containerHeight, float barSize)
     {
         var offsetAnimation = compositor.CreateVector3KeyFrameAnimation();
-        offsetAnimation.InsertKeyFrame(0.0f, new Vector3(0, containerHeight, 0));
-        offsetAnimation.InsertKeyFrame(0.5f, new Vector3(0, -barSize, 0));
-        offsetAnimation.InsertKeyFrame(1.0f, new Vector3(0, containerHeight, 0));
+        offsetAnimation.InsertKeyFrame(0.0f, new Vector3(0, containerHeight - barSize, 0));
+        offsetAnimation.InsertKeyFrame(0.5f, new Vector3(0, 0, 0));
+        offsetAnimation.InsertKeyFrame(1.0f, new Vector3(0, containerHeight - barSize, 0));
         offsetAnimation.Duration = IndeterminateAnimationSpeed;
         offsetAnimation.IterationBehavior = AnimationIterationBehavior.Forever;
 
