@@ -604,7 +604,7 @@ namespace BeatriceSharp
 
             if (_overlapTail24k != null && _overlapTailLen24k > 0)
             {
-                int commonLen = Math.Min(Math.Min(_overlapTailLen24k, centerOut24k.Length), blendLen);
+                int commonLen = Math.Min(_overlapTailLen24k, centerOut24k.Length);
                 int tailHead = _overlapTailLen24k - commonLen;
 
                 for (int i = 0; i < tailHead; i++)
