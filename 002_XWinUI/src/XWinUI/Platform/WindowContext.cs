@@ -13,7 +13,7 @@ public static class WindowContext
     /// <summary>
     /// The HWND of the app's main window, read through the current application's `IApplication.M_Window`.
     /// </summary>
-    public static IntPtr HWND => WindowNative.GetWindowHandle(((IApplication)(object)Application.Current!).M_Window!);
+    public static IntPtr HWND => WindowNative.GetWindowHandle(((IApplication)Application.Current!).M_Window!);
 
     public static AppWindow AppWindow => AppWindow.GetFromWindowId(Win32Interop.GetWindowIdFromWindow(HWND));
 }

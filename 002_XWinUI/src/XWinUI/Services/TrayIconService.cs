@@ -141,8 +141,7 @@ public sealed class TrayIconService : ITrayIconService, IDisposable
         var nid = CreateData(NIF_ICON | NIF_MESSAGE | NIF_TIP);
         nid.uCallbackMessage = WM_TRAYICON;
 
-        var loadedFromFile = false;
-        nid.hIcon = ResolveIcon(_iconPath, out loadedFromFile);
+        nid.hIcon = ResolveIcon(_iconPath, out var loadedFromFile);
         nid.szTip = ClampTip(_tooltip);
 
         var ok = Shell_NotifyIconW(NIM_ADD, ref nid);
@@ -158,8 +157,7 @@ public sealed class TrayIconService : ITrayIconService, IDisposable
     {
         var nid = CreateData(NIF_ICON | NIF_TIP);
 
-        var loadedFromFile = false;
-        nid.hIcon = ResolveIcon(_iconPath, out loadedFromFile);
+        nid.hIcon = ResolveIcon(_iconPath, out var loadedFromFile);
         nid.szTip = ClampTip(_tooltip);
 
         Shell_NotifyIconW(NIM_MODIFY, ref nid);
@@ -203,7 +201,7 @@ public sealed class TrayIconService : ITrayIconService, IDisposable
         if (!string.IsNullOrEmpty(iconPath))
         {
             var size = GetSystemMetrics(SmCxSmIcon);
-            var handle = (nint)LoadImageW(0, iconPath, IMAGE_ICON, size, size, LR_LOADFROMFILE);
+            var handle = LoadImageW(0, iconPath, IMAGE_ICON, size, size, LR_LOADFROMFILE);
             if (handle != 0)
             {
                 ownsIcon = true;
@@ -216,7 +214,7 @@ public sealed class TrayIconService : ITrayIconService, IDisposable
         var hwnd = _hwnd;
         var winuiIcon = SendMessageW(hwnd, WmGetIcon, (nuint)IconSmall2, 0);
         if (winuiIcon == 0) winuiIcon = SendMessageW(hwnd, WmGetIcon, (nuint)IconBig, 0);
-        if (winuiIcon == 0) winuiIcon = (nint)LoadIconW(0, IDI_APPLICATION);
+        if (winuiIcon == 0) winuiIcon = LoadIconW(0, IDI_APPLICATION);
         return winuiIcon;
     }
 
