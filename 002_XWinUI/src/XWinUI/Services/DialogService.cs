@@ -159,8 +159,8 @@ public sealed class DialogService : IDialogService, IDisposable
     /// </summary>
     private static void ApplyIllustration(XDialog dialog, DialogRequest request, XamlRoot xamlRoot)
     {
-        dialog.SurfaceMaxWidth = Math.Max(480, Math.Min(IllustrationMaxSurfaceWidth, xamlRoot.Size.Width * IllustrationViewportFraction));
-        dialog.SurfaceMaxHeight = Math.Max(640, xamlRoot.Size.Height * IllustrationViewportFraction);
+        dialog.SurfaceMaxWidth = Math.Max(XDialog.DefaultSurfaceMaxWidth, Math.Min(IllustrationMaxSurfaceWidth, xamlRoot.Size.Width * IllustrationViewportFraction));
+        dialog.SurfaceMaxHeight = Math.Max(XDialog.DefaultSurfaceMaxHeight, xamlRoot.Size.Height * IllustrationViewportFraction);
         dialog.IsCheckBoxInline = true;
 
         var image = new Microsoft.UI.Xaml.Controls.Image

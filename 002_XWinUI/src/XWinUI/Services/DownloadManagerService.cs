@@ -154,7 +154,7 @@ public sealed class DownloadManagerService : IDownloadManagerService, IDisposabl
             switch (job.Status)
             {
                 case DownloadStatus.Running:
-                    // RequestDownloadAsync ends with OperationCanceledException whether it was
+                    // DownloadAsync ends with OperationCanceledException whether it was
                     // paused or cancelled, so remember which one to honour.
                     job.PendingStop = DownloadStatus.Paused;
                     job.Cts?.Cancel();
@@ -621,14 +621,14 @@ public sealed class DownloadManagerService : IDownloadManagerService, IDisposabl
             return;
         }
 
-        if (manifest is null || manifest.Version != 2)
+        if (manifest is null || manifest.Version != DownloadManifest.CurrentVersion)
         {
             if (manifest is not null)
             {
                 _logger.LogInformation(
                     "Ignoring a download manifest written by schema version {Version}; this build reads {Current}.",
                     manifest.Version,
-                    2);
+                    DownloadManifest.CurrentVersion);
             }
 
             return;

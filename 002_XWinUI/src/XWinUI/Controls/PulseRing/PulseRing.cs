@@ -269,29 +269,29 @@ public sealed class PulseRing : Control
     //              when ShowOuterRing is true.
     private static readonly AnimationChannel[] PulseChannels =
     [
-        new AnimationChannel(TargetsRing: true,  IsScale: true,  From: 0.5f, To: 2.5f,  PingPong: false),
-        new AnimationChannel(TargetsRing: true,  IsScale: false, From: 0.8f, To: 0f,    PingPong: false)
+        new AnimationChannel(TargetsRing: true,  IsScale: true,  From: MinRingScale, To: MaxRingScale, PingPong: false),
+        new AnimationChannel(TargetsRing: true,  IsScale: false, From: OpacityPulseStart, To: OpacityPulseEnd, PingPong: false)
     ];
 
     private static readonly AnimationChannel[] GlowChannels =
     [
-        new AnimationChannel(TargetsRing: false, IsScale: true,  From: 1.0f, To: 1.8f,  PingPong: true),
-        new AnimationChannel(TargetsRing: true,  IsScale: false, From: 0.16f, To: 0.06f, PingPong: true)
+        new AnimationChannel(TargetsRing: false, IsScale: true,  From: 1.0f, To: DotScaleGlowMax, PingPong: true),
+        new AnimationChannel(TargetsRing: true,  IsScale: false, From: RingOpacityGlowMax, To: RingOpacityGlowMin, PingPong: true)
     ];
 
     private static readonly AnimationChannel[] BreatheChannels =
     [
-        new AnimationChannel(TargetsRing: false, IsScale: false, From: 0.3f, To: 1.0f,  PingPong: true),
-        new AnimationChannel(TargetsRing: true,  IsScale: false, From: 0.1f, To: 0.2f,  PingPong: true)
+        new AnimationChannel(TargetsRing: false, IsScale: false, From: DotOpacityBreatheMin, To: DotOpacityBreatheMax, PingPong: true),
+        new AnimationChannel(TargetsRing: true,  IsScale: false, From: RingOpacityBreatheMin, To: RingOpacityBreatheMax, PingPong: true)
     ];
 
     private static (AnimationChannel[] Channels, float DurationSeconds) GetModeDescriptor(PulseAnimationMode mode)
     {
         return mode switch
         {
-            PulseAnimationMode.Pulse => (PulseChannels, 2.0f),
-            PulseAnimationMode.Glow => (GlowChannels, 2.5f),
-            PulseAnimationMode.Breathe => (BreatheChannels, 2.5f),
+            PulseAnimationMode.Pulse => (PulseChannels, DurationPulse),
+            PulseAnimationMode.Glow => (GlowChannels, DurationGlow),
+            PulseAnimationMode.Breathe => (BreatheChannels, DurationBreathe),
             _ => ([], 0f),
         };
     }
@@ -505,7 +505,7 @@ public sealed class PulseRing : Control
 
         if (AnimationMode == PulseAnimationMode.Pulse)
         {
-            _ringVisual!.Scale = UniformScale(0.5f);
+            _ringVisual!.Scale = UniformScale(MinRingScale);
             _ringVisual.Opacity = OpacityPulseStart;
             return;
         }
@@ -595,21 +595,21 @@ public sealed class PulseRing : Control
         // level sample (OnLevelChanged) restarts the full shot loop.
         var isIdlePulse = scaledLevel <= PulseLevelGate;
         _pulseIdleTickRunning = isIdlePulse;
-        float idleSeconds, maxScale, idleOpacityStart;
+        float shotSeconds, maxScale, shotOpacityStart;
         if (isIdlePulse)
         {
-            idleSeconds = PulseIdleTickSeconds;
+            shotSeconds = PulseIdleTickSeconds;
             maxScale = PulseIdleBurstScale;
-            idleOpacityStart = PulseIdleOpacityStart;
+            shotOpacityStart = PulseIdleOpacityStart;
         }
         else
         {
             // Factor over the range above the gate: louder levels give shorter,
             // larger shots.
             var pulseFactor = (scaledLevel - PulseLevelGate) / (1f - PulseLevelGate);
-            idleSeconds = Lerp(PulseShotMaxSeconds, PulseShotMinSeconds, pulseFactor);
+            shotSeconds = Lerp(PulseShotMaxSeconds, PulseShotMinSeconds, pulseFactor);
             maxScale = Lerp(PulseBurstMinScale, MaxRingScale, pulseFactor);
-            idleOpacityStart = OpacityPulseStart;
+            shotOpacityStart = OpacityPulseStart;
         }
 
         // Captured before the new batch starts -- a stale completion that lands after
@@ -620,15 +620,15 @@ public sealed class PulseRing : Control
         var batch = compositor.CreateScopedBatch(CompositionBatchTypes.Animation);
 
         var scale = compositor.CreateVector3KeyFrameAnimation();
-        scale.InsertKeyFrame(0f, UniformScale(0.5f));
+        scale.InsertKeyFrame(0f, UniformScale(MinRingScale));
         scale.InsertKeyFrame(1f, UniformScale(maxScale));
-        scale.Duration = TimeSpan.FromSeconds(idleSeconds);
+        scale.Duration = TimeSpan.FromSeconds(shotSeconds);
         _ringVisual.StartAnimation("Scale", scale);
 
         var opacity = compositor.CreateScalarKeyFrameAnimation();
-        opacity.InsertKeyFrame(0f, idleOpacityStart);
+        opacity.InsertKeyFrame(0f, shotOpacityStart);
         opacity.InsertKeyFrame(1f, OpacityPulseEnd);
-        opacity.Duration = TimeSpan.FromSeconds(idleSeconds);
+        opacity.Duration = TimeSpan.FromSeconds(shotSeconds);
         _ringVisual.StartAnimation("Opacity", opacity);
 
         batch.Completed += (sender, _) =>
@@ -677,8 +677,8 @@ public sealed class PulseRing : Control
 
         if (ShowOuterRing)
         {
-            _ringVisual.Scale = UniformScale(2.5f);
-            _ringVisual.Opacity = 0.20f;
+            _ringVisual.Scale = UniformScale(MaxRingScale);
+            _ringVisual.Opacity = StaticRingOpacity;
         }
         else
         {
