@@ -12,20 +12,17 @@ public class EqualsEnumToBooleanConverter : IValueConverter
         if (value == null || parameter == null) return false;
         Type type = value.GetType();
         if (!type.IsEnum) return false;
-        object obj;
         if (parameter is string str)
         {
-            object obj2 = Enum.Parse(type, str);
-            return value.Equals(obj2);
+            return value.Equals(Enum.Parse(type, str));
         }
 
-        obj = Enum.ToObject(type, parameter);
-        return value.Equals(obj);
+        return value.Equals(Enum.ToObject(type, parameter));
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, string language)
     {
-        if ((value is bool b ? b : false) && parameter != null)
+        if (value is true && parameter != null)
         {
             if (parameter is string name) return Enum.Parse(targetType, name);
             return Enum.ToObject(targetType, parameter);

@@ -9,12 +9,12 @@ public class InverseBooleanConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, string language)
     {
-        return !(value is bool b ? b : false);
+        return value is not true;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter,
                              string language)
     {
-        return !(value is bool b ? b : false);
+        return value is not true;
     }
 }

@@ -9,7 +9,7 @@ public class InverseBooleanToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, string language)
     {
-        if ((value is not bool b ? (value != null ? 1 : 0) : (b ? 1 : 0)) != 0)
+        if (value is bool b ? b : value != null)
             return Visibility.Collapsed;
         return Visibility.Visible;
     }
@@ -17,6 +17,6 @@ public class InverseBooleanToVisibilityConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter,
         string language)
     {
-        return !(value is Visibility && (Visibility)value == Visibility.Visible);
+        return value is not Visibility.Visible;
     }
 }

@@ -8,8 +8,8 @@ public class MillisecondsToTimeConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, string language)
     {
-        double num = value is double d && d > 0.0 ? d : 0.0;
-        var timeSpan = TimeSpan.FromMilliseconds(num);
+        double milliseconds = value is double d && d > 0.0 ? d : 0.0;
+        var timeSpan = TimeSpan.FromMilliseconds(milliseconds);
 
         var format = (parameter as string) ??
                   (timeSpan.TotalHours >= 1.0 ? "hh\\:mm\\:ss\\.fff" : "mm\\:ss\\.fff");

@@ -14,15 +14,11 @@ public class SecondsToTimeConverter : IValueConverter
 
         try
         {
-            var timeSpan = TimeSpan.FromMilliseconds(milliseconds);
-
-            return timeSpan.ToString(format);
+            return TimeSpan.FromMilliseconds(milliseconds).ToString(format);
         }
         catch (FormatException)
         {
-            var timeSpan = TimeSpan.FromMilliseconds(milliseconds);
-
-            return timeSpan.ToString("mm\\:ss");
+            return TimeSpan.FromMilliseconds(milliseconds).ToString("mm\\:ss");
         }
     }
 

@@ -26,7 +26,7 @@ public sealed class ThemedBooleanToBrushConverter : IValueConverter, IThemeChang
         _trueBrush ??= new SolidColorBrush(Resolve(TrueKey));
         _falseBrush ??= new SolidColorBrush(Resolve(FalseKey));
 
-        return (value is not bool b ? (value != null ? 1 : 0) : (b ? 1 : 0)) != 0
+        return (value is bool b ? b : value != null)
             ? _trueBrush
             : _falseBrush;
     }
