@@ -129,7 +129,7 @@ namespace MvvmCross.Binding.Bindings.SourceSteps
 {
     /// <summary>
     ///     Nothing here binds through MvvmCross (the views use x:Bind); this type only gives the namespace that
-    ///     001_Ralsaro/src/C_/Program.cs imports something to hold.
+    ///     001_Ralsaro/src/Program.cs imports something to hold.
     /// </summary>
     public interface IMvxSourceStep { }
 }
