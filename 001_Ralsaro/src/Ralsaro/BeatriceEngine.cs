@@ -215,7 +215,7 @@ namespace BeatriceSharp
             MarkControlPending(PendingControlFormant);
         }
 
-        public void SetReverbEnabled(float amount)
+        public void SetReverbAmount(float amount)
         {
             float normalized = NormalizeReverbAmount(amount);
             Volatile.Write(ref _requestedReverbAmount, normalized);
@@ -749,7 +749,7 @@ namespace BeatriceSharp
 
             _reverbLevelA = MathF.Exp(-(1.0f / _reverbSampleRate) / reverbTimeSeconds);
 
-            _reverbDamp = 0.18f + (DefaultReverbAmount * amount);
+            _reverbDamp = 0.18f + (0.45f * amount);
             float feedbackBase = 0.58f + (0.34f * amount);
 
             _reverbWet = 0.08f + (0.42f * amount);

@@ -280,7 +280,7 @@ internal sealed class BeatriceStreamer : IDisposable
         var relStart = startSample - window16kStart;
         var relEndInInput = Math.Min(window16kEnd, sourceLen) - window16kStart;
 
-        var (converted_, pitchEstimate) = InferChunkWithPitchInfo(
+        var (converted, pitchEstimate) = InferChunkWithPitchInfo(
             chunkInput,
             speakerId,
             formantShiftSemitone,
@@ -294,7 +294,6 @@ internal sealed class BeatriceStreamer : IDisposable
             prevQuantizedTail: _streamPrevQuantizedTail,
             prevPitchFeaturesTail: _streamPrevPitchFeaturesTail,
             updateCarryState: true);
-        var converted = converted_;
 
         if (string.Equals(streamPadMode, "carry", StringComparison.OrdinalIgnoreCase) && _latestCarryState is not null)
         {
@@ -303,15 +302,15 @@ internal sealed class BeatriceStreamer : IDisposable
             _streamPrevPitchFeaturesTail = _latestCarryState.PrevPitchFeaturesTail;
         }
 
-        var srcOutStart = Math.Min((int)((long)relEndInInput * 240L / 160L), converted.Length);
-        var leftStartSample = (int)((long)relStart * 240L / 160L);
-        var centerSamplesAt48k = (int)((long)activeCount * 240L / 160L);
-        var chunkStart = Math.Min(srcOutStart, leftStartSample + centerSamplesAt48k);
-        var chunkEnd = Math.Max(0, chunkStart - leftStartSample);
-        var sliced = new float[chunkEnd];
-        if (chunkEnd > 0)
+        var sourceEndAt24k = Math.Min((int)((long)relEndInInput * 240L / 160L), converted.Length);
+        var centerStartAt24k = (int)((long)relStart * 240L / 160L);
+        var centerSamplesAt24k = (int)((long)activeCount * 240L / 160L);
+        var chunkEnd = Math.Min(sourceEndAt24k, centerStartAt24k + centerSamplesAt24k);
+        var chunkLength = Math.Max(0, chunkEnd - centerStartAt24k);
+        var sliced = new float[chunkLength];
+        if (chunkLength > 0)
         {
-            Array.Copy(converted, leftStartSample, sliced, 0, chunkEnd);
+            Array.Copy(converted, centerStartAt24k, sliced, 0, chunkLength);
         }
         
         return (sliced, pitchEstimate);
@@ -440,10 +439,10 @@ internal sealed class BeatriceStreamer : IDisposable
             var pitchCount = 0;
             for (var i = 0; i < length; i++)
             {
-                var midiPitch = 55.0 * Math.Pow(2.0, pitch_indices_flat[i] / (double)pitchBinsPerOctave);
-                if (midiPitch >= 50.0 && midiPitch <= 500.0)
+                var pitchHz = 55.0 * Math.Pow(2.0, pitch_indices_flat[i] / (double)pitchBinsPerOctave);
+                if (pitchHz >= 50.0 && pitchHz <= 500.0)
                 {
-                    pitchSum += midiPitch;
+                    pitchSum += pitchHz;
                     pitchCount++;
                 }
             }
@@ -529,13 +528,13 @@ internal sealed class BeatriceStreamer : IDisposable
                 featureQuantized[i] = pitch[i];
             }
 
-            var featureFeats2Len = Math.Max(0, length - 2);
-            var pitchFeatures = new float[3 * featureFeats2Len];
+            var pitchFeaturesLength = Math.Max(0, length - 2);
+            var pitchFeatures = new float[3 * pitchFeaturesLength];
             for (var channel = 0; channel < 3; channel++)
             {
-                for (var i = 0; i < featureFeats2Len; i++)
+                for (var i = 0; i < pitchFeaturesLength; i++)
                 {
-                    pitchFeatures[channel * featureFeats2Len + i] = pitch_probs_flat[channel * length + i];
+                    pitchFeatures[channel * pitchFeaturesLength + i] = pitch_probs_flat[channel * length + i];
                 }
             }
 
@@ -544,17 +543,17 @@ internal sealed class BeatriceStreamer : IDisposable
             long[] quantizedPadded;
             float[] pitchFeaturesPadded;
             if (!useCarry || prevEnergyTail is null || prevQuantizedTail is null || prevPitchFeaturesTail is null
-                || energy.Length < 1 || featureQuantized.Length < 2 || featureFeats2Len < 2)
+                || energy.Length < 1 || featureQuantized.Length < 2 || pitchFeaturesLength < 2)
             {
                 energyPadded = ReflectPadLeft(energy, pad: 1);
                 quantizedPadded = ReflectPadLeft(featureQuantized, pad: 2);
-                pitchFeaturesPadded = ReflectPadLeftChannels(pitchFeatures, channels: 3, length: featureFeats2Len, pad: 2);
+                pitchFeaturesPadded = ReflectPadLeftChannels(pitchFeatures, channels: 3, length: pitchFeaturesLength, pad: 2);
             }
             else
             {
                 energyPadded = Concat(prevEnergyTail, energy);
                 quantizedPadded = Concat(prevQuantizedTail, featureQuantized);
-                pitchFeaturesPadded = ConcatPitchFeatures(prevPitchFeaturesTail, pitchFeatures, featureFeats2Len);
+                pitchFeaturesPadded = ConcatPitchFeatures(prevPitchFeaturesTail, pitchFeatures, pitchFeaturesLength);
             }
 
             if (useCarry && updateCarryState)
@@ -580,14 +579,14 @@ internal sealed class BeatriceStreamer : IDisposable
                     _carryStateReusable.PrevQuantizedTail = null;
                 }
 
-                if (featureFeats2Len >= 2)
+                if (pitchFeaturesLength >= 2)
                 {
-                    _carryPrevPitchFeaturesTail6[0] = pitchFeatures[featureFeats2Len - 2];
-                    _carryPrevPitchFeaturesTail6[1] = pitchFeatures[featureFeats2Len - 1];
-                    _carryPrevPitchFeaturesTail6[2] = pitchFeatures[(2 * featureFeats2Len) - 2];
-                    _carryPrevPitchFeaturesTail6[3] = pitchFeatures[(2 * featureFeats2Len) - 1];
-                    _carryPrevPitchFeaturesTail6[4] = pitchFeatures[(3 * featureFeats2Len) - 2];
-                    _carryPrevPitchFeaturesTail6[5] = pitchFeatures[(3 * featureFeats2Len) - 1];
+                    _carryPrevPitchFeaturesTail6[0] = pitchFeatures[pitchFeaturesLength - 2];
+                    _carryPrevPitchFeaturesTail6[1] = pitchFeatures[pitchFeaturesLength - 1];
+                    _carryPrevPitchFeaturesTail6[2] = pitchFeatures[(2 * pitchFeaturesLength) - 2];
+                    _carryPrevPitchFeaturesTail6[3] = pitchFeatures[(2 * pitchFeaturesLength) - 1];
+                    _carryPrevPitchFeaturesTail6[4] = pitchFeatures[(3 * pitchFeaturesLength) - 2];
+                    _carryPrevPitchFeaturesTail6[5] = pitchFeatures[(3 * pitchFeaturesLength) - 1];
                     _carryStateReusable.PrevPitchFeaturesTail = _carryPrevPitchFeaturesTail6;
                 }
                 else

@@ -60,8 +60,7 @@ internal sealed class PcmRing
             {
                 // Too much to keep: only the surviving tail is written.
                 int dropped = _count + (source.Length - _buffer.Length);
-                discard = _buffer.Length;
-                source[(source.Length - discard)..].CopyTo(_buffer);
+                source[(source.Length - _buffer.Length)..].CopyTo(_buffer);
                 _read = 0;
                 _count = _buffer.Length;
                 discard = dropped;

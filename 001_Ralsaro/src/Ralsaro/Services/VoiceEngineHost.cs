@@ -19,7 +19,7 @@ namespace Ralsaro.Services;
 /// Threads: the session's capture thread writes the input ring, the conversion worker is the only caller of
 /// <see cref="BeatriceEngine.Process"/> and the only writer of the outputs, and model loads run on the thread pool.
 /// Process, LoadModel, SetStreamGeometry and Release share the engine's buffers, so they run under one lock; the
-/// engine's Change*/SetReverbEnabled setters are safe from any thread.
+/// engine's Change*/SetReverbAmount setters are safe from any thread.
 /// </para>
 /// </summary>
 public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, IDisposable
@@ -312,7 +312,7 @@ public sealed class VoiceEngineHost : IVoiceEngineHost, IMicrophoneSampleSink, I
 
     public void SetFormantSemitones(double semitones) => _engine.ChangeFormantShift((float)semitones);
 
-    public void SetReverb(double amount) => _engine.SetReverbEnabled((float)amount);
+    public void SetReverb(double amount) => _engine.SetReverbAmount((float)amount);
 
     public void SetBypass(bool bypassed)
     {
