@@ -72,7 +72,7 @@ public sealed class EngineTuningViewModel : BindableBase
         }
     }
 
-    public string IntonationText => $"{Math.Round(Intonation * DefaultGain)}%";
+    public string IntonationText => $"{Math.Round(Intonation * 100)}%";
 
     public double FormantSemitones
     {
@@ -94,7 +94,7 @@ public sealed class EngineTuningViewModel : BindableBase
         }
     }
 
-    public string ReverbText => Reverb <= 0 ? "OFF" : $"{(int)Math.Round(Reverb * DefaultGain)}%";
+    public string ReverbText => Reverb <= 0 ? "OFF" : $"{(int)Math.Round(Reverb * 100)}%";
 
     public void ResetToDefaults(double catalogPitchHz, double? catalogIntonation)
     {

@@ -393,7 +393,7 @@ public class MainViewModel : ViewModelBase
             switch (parameter)
             {
                 case "gain":
-                    tuning.Gain = 100;
+                    tuning.Gain = EngineTuningViewModel.DefaultGain;
                     break;
                 case "pitch":
                     tuning.PitchHz = tuning.DefaultPitchHz;
@@ -402,10 +402,10 @@ public class MainViewModel : ViewModelBase
                     tuning.Intonation = tuning.DefaultIntonation;
                     break;
                 case "formant":
-                    tuning.FormantSemitones = 0;
+                    tuning.FormantSemitones = EngineTuningViewModel.DefaultFormant;
                     break;
                 case "reverb":
-                    tuning.Reverb = 0;
+                    tuning.Reverb = EngineTuningViewModel.DefaultReverb;
                     break;
             }
         });

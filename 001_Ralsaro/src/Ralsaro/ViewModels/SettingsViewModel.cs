@@ -31,7 +31,7 @@ public class SettingsViewModel : ViewModelBase
     private readonly IVoiceCatalogService _voiceCatalogService;
     private readonly ISoundboardCatalogService _soundboardCatalogService;
 
-    // Downloaded voice models (ADR 0016). The list below is a management surface over what is
+    // Downloaded voice models. The list below is a management surface over what is
     // stored locally — assignment still happens on each voice's own screen.
     private readonly IVoiceModelStoreService _voiceModelStore;
     private readonly IVoiceEngineHost _voiceEngineHost;
@@ -65,7 +65,7 @@ public class SettingsViewModel : ViewModelBase
     private bool _areCatalogsLoaded;
 
     // Subscribed only while the Settings page is visible, so a download elsewhere while
-    // this page is open updates the list (ADR 0016).
+    // this page is open updates the list.
     private bool _isModelStatusSubscribed;
     private bool _isFreeingStorage;
     private DelegateCommand<VoiceStorageItemViewModel>? _selectDownloadedVoiceCommand;
@@ -133,7 +133,7 @@ public class SettingsViewModel : ViewModelBase
     }
 
     // The first entry of the microphone list, carrying the "default" sentinel.
-    private static readonly MicrophoneDevice SystemDefaultDevice = new("default", "System default");
+    private static readonly MicrophoneDevice SystemDefaultDevice = new(DefaultDeviceId, "System default");
 
     protected override void OnEntered(NavigationMode navigationMode, object? parameter, System.Threading.CancellationToken visitToken)
     {
@@ -154,7 +154,7 @@ public class SettingsViewModel : ViewModelBase
         {
             RebuildHotkeyLists();
             // A download or removal while Settings was closed left the per-row gauges and
-            // size accounting stale (ADR 0016).
+            // size accounting stale.
             RebuildDownloadedVoices();
         }
 
@@ -170,7 +170,7 @@ public class SettingsViewModel : ViewModelBase
 
     protected override Task InitializeAsync(System.Threading.CancellationToken token)
     {
-        // Independent queries, overlapped (ADR 0010).
+        // Independent queries, overlapped.
         return Task.WhenAll(RefreshDevicesAsync(token), LoadCatalogsAsync(token));
     }
 
@@ -236,7 +236,7 @@ public class SettingsViewModel : ViewModelBase
 
     public string InputGainText => $"{Math.Round(InputGain)}%";
 
-    // Own busy flag parallel to IsBusy (ADR 0006).
+    // Own busy flag parallel to IsBusy.
     public bool IsRefreshingDevices
     {
         get => _isRefreshingDevices;
@@ -293,7 +293,7 @@ public class SettingsViewModel : ViewModelBase
         {
             AvailableMicrophones.Clear();
 
-            // The system-default entry uses the "default" sentinel (ADR 0013).
+            // The system-default entry uses the "default" sentinel.
             // A remembered microphone that did not enumerate this time is re-added
             // with a " (disconnected)" marker.
             AvailableMicrophones.Add(SystemDefaultDevice);
@@ -329,7 +329,7 @@ public class SettingsViewModel : ViewModelBase
     }
 
     // Level transports fire on background contexts: UI-owning properties
-    // are only touched after marshalling onto the UI thread (ADR 0007).
+    // are only touched after marshalling onto the UI thread.
     private void AudioLevelSource_LevelsChanged(object? sender, AudioLevels levels)
     {
         if (_uiDispatcher.HasThreadAccess)
@@ -382,7 +382,7 @@ public class SettingsViewModel : ViewModelBase
             return;
         }
 
-        // The shared device is the default when the user has not chosen one (ADR 0013).
+        // The shared device is the default when the user has not chosen one.
         var targetId = microphone?.Id ?? DefaultDeviceId;
         if (SelectedMicrophone?.Id == targetId)
         {
@@ -472,7 +472,7 @@ public class SettingsViewModel : ViewModelBase
         RebuildDownloadedVoices();
     }
 
-    // --- Downloaded voices (ADR 0016) -------------------------------------------------
+    // --- Downloaded voices ------------------------------------------------------------
     public bool HasDownloadedVoices => DownloadedVoices.Count > 0;
 
     public string DownloadedVoicesSummaryText
@@ -530,7 +530,7 @@ public class SettingsViewModel : ViewModelBase
         _selectDownloadedVoiceCommand ??= new DelegateCommand<VoiceStorageItemViewModel>(SelectDownloadedVoice);
 
     // Single-select within a scope, mirroring the Voice Changer screen; informational
-    // only here (ADR 0016).
+    // only here.
     private void SelectDownloadedVoice(VoiceStorageItemViewModel? entry)
     {
         if (entry is null)
@@ -573,7 +573,7 @@ public class SettingsViewModel : ViewModelBase
                 return;
             }
 
-            // SELECTION PROTOCOL (ADR 0014/0016): nothing is deleted while anything
+            // SELECTION PROTOCOL: nothing is deleted while anything
             // resolves the model. This runs again after the dialog: the voice may have
             // been selected while the dialog was open.
             if (_voiceEngineHost.IsModelInUse(entry.ModelId))
@@ -606,7 +606,7 @@ public class SettingsViewModel : ViewModelBase
     public AsyncDelegateCommand FreeUpStorageCommand =>
         _freeUpStorageCommand ??= new AsyncDelegateCommand(FreeUpStorageAsync);
 
-    // --- Free up storage (ADR 0016) ---------------------------------------------------
+    // --- Free up storage --------------------------------------------------------------
     // Removes every downloaded voice except the one found in use. A model runtime is not
     // unloaded, so the in-use voice is skipped and named rather than forced out.
     private async Task FreeUpStorageAsync()
@@ -713,7 +713,7 @@ public class SettingsViewModel : ViewModelBase
         _isModelStatusSubscribed = false;
     }
 
-    // Background-context transition: marshal before touching the list (ADR 0007).
+    // Background-context transition: marshal before touching the list.
     private void VoiceModelStore_StatusChanged(object? sender, VoiceModelStatus status)
     {
         if (_uiDispatcher.HasThreadAccess)
@@ -979,7 +979,7 @@ public class SettingsViewModel : ViewModelBase
         }
     }
 
-    // Dark is the default (ADR 0019), matching the Voice surface.
+    // Dark is the default, matching the Voice surface.
     public bool IsLightThemeSelected => !_isDarkThemeSelected;
 
     public bool IsDarkThemeSelected
@@ -997,7 +997,7 @@ public class SettingsViewModel : ViewModelBase
 
     // Two exclusive selections, never a toggle: "Light" selects light whether or not
     // dark was active, so a stray event cannot flip the user to the theme they
-    // rejected (ADR 0008).
+    // rejected.
     public DelegateCommand<string> SelectThemeCommand =>
         _selectThemeCommand ??= new DelegateCommand<string>(theme => IsDarkThemeSelected = theme == "dark");
 
