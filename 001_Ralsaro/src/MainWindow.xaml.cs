@@ -56,16 +56,16 @@ namespace Ralsaro
                 dialogs.Attach(RootLayout!.XamlRoot);
             }
 
-            if (global::MvvmCross.Mvx.IoCProvider is { } providers
-                && providers.TryResolve<global::Ralsaro.Services.IStartupGuideService>(out var guide)
+            if (global::MvvmCross.Mvx.IoCProvider is { } guideIoc
+                && guideIoc.TryResolve<global::Ralsaro.Services.IStartupGuideService>(out var guide)
                 && guide is not null
                 && guide.ShouldShow)
             {
                 _ = guide.ShowAsync();
             }
 
-            if (global::MvvmCross.Mvx.IoCProvider is { } asks
-                && asks.TryResolve<global::Ralsaro.Services.IAppRatingService>(out var rating)
+            if (global::MvvmCross.Mvx.IoCProvider is { } ratingIoc
+                && ratingIoc.TryResolve<global::Ralsaro.Services.IAppRatingService>(out var rating)
                 && rating is not null
                 && rating.ShouldPrompt)
             {

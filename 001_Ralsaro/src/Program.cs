@@ -7,7 +7,7 @@ using System.Threading;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Dispatching;
 
-namespace Ralsaro; // Notice: "Ralsaro", not "MyApp"
+namespace Ralsaro;
 
 public static class Program
 {

@@ -198,8 +198,7 @@ namespace MvxAdapter.Core
                 return;
             }
 
-            MvvmCross.IoC.IMvxIoCProvider? ioc = Mvx.IoCProvider;
-            bool closeToTray = ioc?.Resolve<IWindowBehaviorService>() is not { } behavior || behavior.CloseToTray;
+            bool closeToTray = Mvx.IoCProvider?.Resolve<IWindowBehaviorService>() is not { } behavior || behavior.CloseToTray;
 
             if (closeToTray)
             {
