@@ -2,6 +2,8 @@ using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging.Abstractions;
 using Ralsaro.Models;
 using Ralsaro.Services;
+using Ralsaro.ViewModels;
+using XWinUI.Services;
 using Xunit;
 
 namespace Ralsaro.Tests;
@@ -132,6 +134,27 @@ public sealed class MicrophoneTests
         Assert.Equal([Headset], host.Started);
     }
 
+    [Fact]
+    public async Task Shell_StaysLiveWhenTheMicrophoneReturnsJustAsTheIdleDelayEnds()
+    {
+        FakeSession session = new();
+        session.Activate(Headset);
+        TestDispatcher ui = new(queuePosts: true, hasThreadAccess: false);
+        using MainWindowViewModel shell = new(
+            new ShellNavigationStateService(), new ShellRouteRegistry(), session, new FakePermission(), new FakeEngineHost(),
+            null!, new ToastService(ui, new ToastOptions()), ui, NullLogger<MainWindowViewModel>.Instance);
+        shell.Init();
+        Assert.True(shell.IsSignalLive);
+
+        // The microphone drops out and comes back, and the UI thread reaches both only after the idle delay ran out.
+        session.Activate(null);
+        ui.RunPending();
+        session.Activate(Headset);
+        await Task.Delay(1500);
+        ui.RunPending();
+        Assert.True(shell.IsSignalLive);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -185,6 +208,34 @@ public sealed class MicrophoneTests
             gain,
             permission,
             host);
+
+    /// <summary>The shared microphone session, its active device set by the test.</summary>
+    private sealed class FakeSession : IMicrophoneSessionService
+    {
+        public MicrophoneDevice ActiveDevice { get; private set; } = null!;
+
+        public InputFallbackState FallbackState => InputFallbackState.Normal;
+
+        public AudioLevelSourceState State => AudioLevelSourceState.Idle;
+
+        public event EventHandler<MicrophoneDevice>? ActiveDeviceChanged;
+
+        public event EventHandler<InputFallbackState>? FallbackStateChanged;
+
+        public event EventHandler<AudioLevels>? LevelsChanged;
+
+        public event EventHandler<AudioLevelSourceState>? StateChanged;
+
+        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync() => Task.CompletedTask;
+
+        public void Activate(MicrophoneDevice? device)
+        {
+            ActiveDevice = device!;
+            ActiveDeviceChanged?.Invoke(this, device!);
+        }
+    }
 
     /// <summary>Windows' microphone privacy switch, turned by the test.</summary>
     private sealed class FakePermission : IMicrophonePermissionService

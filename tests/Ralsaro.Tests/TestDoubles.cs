@@ -39,14 +39,14 @@ internal sealed class MemorySettings : ISettingsStore
 }
 
 /// <summary>
-/// The test thread is the UI thread. Posted work runs at once, or with <paramref name="queuePosts"/> waits until
-/// the test runs it.
+/// The test thread is the UI thread, or with <paramref name="hasThreadAccess"/> off no thread is. Posted work runs
+/// at once, or with <paramref name="queuePosts"/> waits until the test runs it.
 /// </summary>
-internal sealed class TestDispatcher(bool queuePosts = false) : IUiDispatcher
+internal sealed class TestDispatcher(bool queuePosts = false, bool hasThreadAccess = true) : IUiDispatcher
 {
     private readonly ConcurrentQueue<Action> _pending = new();
 
-    public bool HasThreadAccess => true;
+    public bool HasThreadAccess => hasThreadAccess;
 
     public void Post(Action action)
     {

@@ -667,6 +667,8 @@ internal sealed class BeatriceStreamer : IDisposable
         int bandWidth,
         int pitchBinsPerOctave)
     {
+        // Frees the inline temporaries (masks, sums, unsqueezed indices) that no using holds.
+        using var scope = torch.NewDisposeScope();
         using var logitsNoBatch = pitchLogits.squeeze(0);
         var shape = logitsNoBatch.shape;
         if (shape.Length != 2)
@@ -731,7 +733,7 @@ internal sealed class BeatriceStreamer : IDisposable
         using var bestOffsets = pitchAbsVals.argmax(dim: 0, keepdim: false);
         var pitchIndices = gatheredIndices + bestOffsets;
         var pitchProbs = torch.stack(new[] { pitchAbs, pitchDownProbs, pitchUpProbs }, dim: 0);
-        return (pitchIndices, pitchProbs);
+        return scope.MoveToOuter(pitchIndices, pitchProbs);
     }
 
     private static float[] ReflectPadLeft(float[] src, int pad)

@@ -60,7 +60,9 @@ public sealed class SoundboardPlaybackService : ISoundboardPlaybackService, IDis
                 _isSuppressingEnd = true;
                 _currentClipId = clip.Id;
                 string path = Path.Combine(AppContext.BaseDirectory, clip.FilePath);
-                _player!.Source = MediaSource.CreateFromUri(new Uri(path));
+                var previousSource = _player!.Source as IDisposable;
+                _player.Source = MediaSource.CreateFromUri(new Uri(path));
+                previousSource?.Dispose();
                 _player.Volume = PercentToVolume(_volumeService.GetVolume(clip.Id));
                 _isSuppressingEnd = false;
                 _player.Play();

@@ -502,7 +502,14 @@ public class MainWindowViewModel : BindableBase, IDisposable
             return;
         }
 
-        RunOnUiThread(() => IsInputIdle = true);
+        // Checked again on the UI thread: a device that became active after the delay cancels a posted update.
+        RunOnUiThread(() =>
+        {
+            if (!token.IsCancellationRequested)
+            {
+                IsInputIdle = true;
+            }
+        });
     }
 
     private void AudioLevelSource_LevelsChanged(object? sender, AudioLevels levels)
