@@ -109,7 +109,8 @@ public sealed class ItemsWrapGridAdaptiveSizingBehavior : Behavior<ItemsWrapGrid
             return _preferredItemWidth;
         }
 
-        return DefaultPreferredItemWidth;
+        _preferredItemWidth = DefaultPreferredItemWidth;
+        return _preferredItemWidth;
     }
 
     private void RetryIfNeeded(int applyVersion, int remainingAttempts)

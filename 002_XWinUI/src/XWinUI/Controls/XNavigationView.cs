@@ -94,6 +94,9 @@ public class XNavigationView: NavigationView
 
     private void XNavigationView_Loaded(object sender, RoutedEventArgs e)
     {
+        // Unloaded dropped the source subscriptions; a reload (page cache, tab switch) takes them up again.
+        UpdateSourceSubscription(ref _subscribedMenuSource, MenuItemsSource);
+        UpdateSourceSubscription(ref _subscribedFooterSource, FooterMenuItemsSource);
         QueueMenuItemStateSync(MaxDeferredMenuItemStateAttempts);
         QueueSelectionSync(MaxDeferredSelectionAttempts);
         CaptureCurrentSelectableSelection();
@@ -356,7 +359,10 @@ public class XNavigationView: NavigationView
     {
         if (args.InvokedItemContainer is { } container)
         {
-            return container.DataContext ?? ResolveDataItem(args.InvokedItem ?? container, container);
+            // A container generated from a source stands for its data item; a declared one inherits the page's DataContext.
+            return MenuItemFromContainer(container) is { } menuItem and not NavigationViewItemBase
+                ? menuItem
+                : args.InvokedItem ?? container;
         }
 
         return args.InvokedItem;
